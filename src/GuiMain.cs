@@ -24,7 +24,7 @@ namespace GaltaLia
             // Moving off the starting folder keeps this process from holding it open, so it can
             // still be renamed or deleted. Failure is ignored.
             try { Environment.CurrentDirectory = Environment.SystemDirectory; }
-            catch (IOException) { }
+            catch (IOException) { } catch (ArgumentException) { }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             try
