@@ -33,7 +33,13 @@ namespace GaltaLia
         }
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
-        static extern SafeFileHandle CreateFileW(string name, uint access, uint share, IntPtr security, uint creation, uint flags, IntPtr template);
+        static extern IntPtr CreateFileW(string name, uint access, uint share, IntPtr security, uint creation, uint flags, IntPtr template);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern bool ReadFile(IntPtr h, byte[] buffer, int count, out int read, IntPtr overlapped);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        static extern bool WriteFile(IntPtr h, byte[] buffer, int count, out int written, IntPtr overlapped);
+        [DllImport("kernel32.dll")]
+        static extern bool CloseHandle(IntPtr h);
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern bool SetFileTime(SafeFileHandle h, IntPtr creation, IntPtr access, ref long write);
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
@@ -41,7 +47,7 @@ namespace GaltaLia
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool DeleteFileW(string name);
         [DllImport("kernel32.dll", SetLastError = true)]
-        static extern bool GetFileInformationByHandle(SafeFileHandle h, out FileInfoByHandle info);
+        static extern bool GetFileInformationByHandle(IntPtr h, out FileInfoByHandle info);
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern IntPtr FindFirstFileW(string name, out FindData data);
         [DllImport("kernel32.dll")]
@@ -53,34 +59,43 @@ namespace GaltaLia
             return new IOException(new System.ComponentModel.Win32Exception(e).Message + ": " + path);
         }
 
+        static readonly IntPtr Invalid = new IntPtr(-1);
+
         /// <summary>The download mark (Zone.Identifier stream) of a file, or null when it has none.</summary>
         public static string ReadZone(string path)
         {
-            using (var h = CreateFileW(PathGuard.Long(path) + ":Zone.Identifier", GenericRead, ShareAll, IntPtr.Zero, OpenExisting, 0, IntPtr.Zero))
+            IntPtr h = CreateFileW(PathGuard.Long(path) + ":Zone.Identifier", GenericRead, ShareAll, IntPtr.Zero, OpenExisting, 0, IntPtr.Zero);
+            if (h == Invalid)
             {
-                if (h.IsInvalid)
-                {
-                    int e = Marshal.GetLastWin32Error();
-                    if (e == ErrorFileNotFound || e == ErrorPathNotFound) return null;
-                    throw new IOException(new System.ComponentModel.Win32Exception(e).Message + ": " + path);
-                }
-                using (var fs = new FileStream(h, FileAccess.Read))
-                using (var r = new StreamReader(fs, Encoding.Default, true))
-                    return r.ReadToEnd();
+                int e = Marshal.GetLastWin32Error();
+                if (e == ErrorFileNotFound || e == ErrorPathNotFound) return null;
+                throw new IOException(new System.ComponentModel.Win32Exception(e).Message + ": " + path);
             }
+            try
+            {
+                var all = new MemoryStream();
+                var buf = new byte[4096];
+                for (;;)
+                {
+                    if (!ReadFile(h, buf, buf.Length, out int n, IntPtr.Zero)) throw Error(path);
+                    if (n == 0) break;
+                    all.Write(buf, 0, n);
+                }
+                return Encoding.Default.GetString(all.ToArray());
+            }
+            finally { CloseHandle(h); }
         }
 
         public static void WriteZone(string path, string text)
         {
-            using (var h = CreateFileW(PathGuard.Long(path) + ":Zone.Identifier", GenericWrite, ShareAll, IntPtr.Zero, CreateAlways, 0, IntPtr.Zero))
+            IntPtr h = CreateFileW(PathGuard.Long(path) + ":Zone.Identifier", GenericWrite, ShareAll, IntPtr.Zero, CreateAlways, 0, IntPtr.Zero);
+            if (h == Invalid) throw Error(path);
+            try
             {
-                if (h.IsInvalid) throw Error(path);
-                using (var fs = new FileStream(h, FileAccess.Write))
-                {
-                    var b = Encoding.Default.GetBytes(text);
-                    fs.Write(b, 0, b.Length);
-                }
+                var b = Encoding.Default.GetBytes(text);
+                if (!WriteFile(h, b, b.Length, out int n, IntPtr.Zero) || n != b.Length) throw Error(path);
             }
+            finally { CloseHandle(h); }
         }
 
         /// <summary>Sets the last-write time through the open handle, after its data is written.</summary>
@@ -101,11 +116,14 @@ namespace GaltaLia
 
         public static int LinkCount(string path)
         {
-            using (var h = CreateFileW(path, 0, ShareAll, IntPtr.Zero, OpenExisting, BackupSemantics, IntPtr.Zero))
+            IntPtr h = CreateFileW(path, 0, ShareAll, IntPtr.Zero, OpenExisting, BackupSemantics, IntPtr.Zero);
+            if (h == Invalid) throw Error(path);
+            try
             {
-                if (h.IsInvalid || !GetFileInformationByHandle(h, out var info)) throw Error(path);
+                if (!GetFileInformationByHandle(h, out var info)) throw Error(path);
                 return (int)info.Links;
             }
+            finally { CloseHandle(h); }
         }
 
         /// <summary>True for a reparse point that stands for another name (junction, symlink).</summary>

@@ -4,7 +4,9 @@
  * when os="!windows". Built by setup.sh (gcc -shared) into stubs/libwinstub.so.
  *
  * Paths arrive as Windows UTF-16 strings; '\' becomes '/'. A handle is the POSIX file descriptor,
- * as Mono's own file handles are. The Zone.Identifier stream of "f" is kept in a file "f:Zone.Identifier".
+ * as Mono's own file handles are. A named stream "f:Zone.Identifier" (an NTFS alternate data stream)
+ * is kept as the extended attribute "user.Zone.Identifier" of f, so it moves with f as the stream
+ * does on Windows; its handles are numbered from STREAM_BASE.
  */
 #define _GNU_SOURCE
 #include <errno.h>
@@ -13,6 +15,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <sys/stat.h>
+#include <sys/xattr.h>
 #include <time.h>
 #include <unistd.h>
 
@@ -40,6 +43,42 @@ static char *path_of(const wchar16 *w)
     return out;
 }
 
+#define STREAM_BASE 0x40000000
+static struct stream { int used, writing; char *file, *attr, *data; size_t len, pos; } streams[64];
+
+/* A path whose last part holds ':' names a stream: open it as an extended attribute. */
+static intptr_t open_stream(char *p, uint32_t access, uint32_t creation)
+{
+    char *slash = strrchr(p, '/'), *colon = strchr(slash ? slash : p, ':');
+    if (!colon) return 0;
+    int i = 0;
+    while (i < 64 && streams[i].used) i++;
+    if (i == 64) { errno = EMFILE; return -1; }
+    struct stream *st = &streams[i];
+    *colon = 0;
+    st->writing = (access & 0x40000000u) != 0;
+    st->len = st->pos = 0;
+    st->data = NULL;
+    st->attr = malloc(strlen(colon + 1) + 6);
+    strcpy(st->attr, "user."); strcat(st->attr, colon + 1);
+    if (!st->writing || creation != 2) {
+        ssize_t n = getxattr(p, st->attr, NULL, 0);
+        if (n < 0) { if (errno == ENODATA) errno = ENOENT; free(st->attr); return -1; }
+        st->data = malloc(n ? n : 1);
+        n = getxattr(p, st->attr, st->data, n);
+        if (n < 0) { free(st->data); free(st->attr); return -1; }
+        st->len = n;
+    }
+    st->file = strdup(p);
+    st->used = 1;
+    return STREAM_BASE + i;
+}
+
+static struct stream *stream_of(intptr_t h)
+{
+    return h >= STREAM_BASE && h < STREAM_BASE + 64 && streams[h - STREAM_BASE].used ? &streams[h - STREAM_BASE] : NULL;
+}
+
 int AttachConsole(int pid) { (void)pid; return 1; }
 
 intptr_t CreateFileW(const wchar16 *name, uint32_t access, uint32_t share, void *sec,
@@ -47,6 +86,8 @@ intptr_t CreateFileW(const wchar16 *name, uint32_t access, uint32_t share, void 
 {
     (void)share; (void)sec; (void)flags; (void)tmpl;
     char *p = path_of(name);
+    intptr_t st = open_stream(p, access, creation);
+    if (st != 0) { int e = errno; free(p); errno = e; return st; }
     int mode = (access & 0x80000000u) && (access & 0x40000000u) ? O_RDWR
              : (access & 0x40000000u) ? O_WRONLY : O_RDONLY;
     if (creation == 2) mode |= O_CREAT | O_TRUNC;      /* CREATE_ALWAYS */
@@ -57,6 +98,48 @@ intptr_t CreateFileW(const wchar16 *name, uint32_t access, uint32_t share, void 
     return fd;
 }
 
+
+int ReadFile(intptr_t h, void *buf, int count, int *done, void *overlapped)
+{
+    (void)overlapped;
+    struct stream *st = stream_of(h);
+    if (st) {
+        size_t n = st->len - st->pos < (size_t)count ? st->len - st->pos : (size_t)count;
+        memcpy(buf, st->data + st->pos, n);
+        st->pos += n;
+        *done = (int)n;
+        return 1;
+    }
+    ssize_t n = read((int)h, buf, count);
+    *done = n < 0 ? 0 : (int)n;
+    return n < 0 ? 0 : 1;
+}
+
+int WriteFile(intptr_t h, const void *buf, int count, int *done, void *overlapped)
+{
+    (void)overlapped;
+    struct stream *st = stream_of(h);
+    if (st) {
+        st->data = realloc(st->data, st->len + count + 1);
+        memcpy(st->data + st->len, buf, count);
+        st->len += count;
+        *done = count;
+        return 1;
+    }
+    ssize_t n = write((int)h, buf, count);
+    *done = n < 0 ? 0 : (int)n;
+    return n < 0 ? 0 : 1;
+}
+
+int CloseHandle(intptr_t h)
+{
+    struct stream *st = stream_of(h);
+    if (!st) return close((int)h) == 0 ? 1 : 0;
+    int ok = !st->writing || setxattr(st->file, st->attr, st->data ? st->data : "", st->len, 0) == 0;
+    free(st->file); free(st->attr); free(st->data);
+    st->used = 0;
+    return ok;
+}
 
 /* FILETIME (100 ns since 1601) of the last write, set through the descriptor. */
 int SetFileTime(intptr_t h, const int64_t *creation, const int64_t *access, const int64_t *write)

@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+using System.Threading;
+
+namespace GaltaLia.Tests
+{
+    /// <summary>A fresh folder per test, removed afterwards.</summary>
+    public sealed class TempDir : IDisposable
+    {
+        public readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "galtalia-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        public TempDir() { Directory.CreateDirectory(Path); }
+        public string this[string rel] => System.IO.Path.Combine(Path, rel.Replace('\\', '/'));
+        public void Dispose() { try { Directory.Delete(Path, true); } catch (IOException) { } }
+    }
+
+    public static class Run
+    {
+        /// <summary>Cli.Run as GuiMain hands it the arguments; returns the exit code and what it printed.</summary>
+        public static (int code, string output) Cli(params string[] args)
+        {
+            var o = new StringWriter();
+            var oldOut = Console.Out;
+            var oldErr = Console.Error;
+            Console.SetOut(o); Console.SetError(o);
+            try { return (GaltaLia.Cli.Run(args), o.ToString()); }
+            finally { Console.SetOut(oldOut); Console.SetError(oldErr); }
+        }
+
+        public static ExtractResult Extract(string archive, ExtractOptions o, IExtractUi ui = null)
+        {
+            return Extractor.Run(archive, o, ui, new ExtractProgress(), CancellationToken.None);
+        }
+
+        public static string Data(string name)
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            for (var d = new DirectoryInfo(dir); d != null; d = d.Parent)
+            {
+                var p = System.IO.Path.Combine(d.FullName, "shared", "testdata", name);
+                if (File.Exists(p)) return p;
+            }
+            throw new FileNotFoundException(name);
+        }
+    }
+
+    /// <summary>Writes ALZ and EGG archives byte by byte, after the layout AlzEgg.cs reads.</summary>
+    public static class AeWriter
+    {
+        public static readonly Encoding Cp949 = Encoding.GetEncoding(949);
+
+        public sealed class Item
+        {
+            public string Name;
+            public byte[] Data;
+            public bool Dir;
+            public DateTime Local = new DateTime(2021, 5, 17, 10, 20, 30);
+        }
+
+        public static Item File(string name, string text) => new Item { Name = name, Data = Encoding.UTF8.GetBytes(text) };
+        public static Item Folder(string name) => new Item { Name = name, Dir = true, Data = new byte[0] };
+
+        public static uint Dos(DateTime t) =>
+            (uint)((t.Year - 1980) << 25 | t.Month << 21 | t.Day << 16 | t.Hour << 11 | t.Minute << 5 | t.Second / 2);
+
+        public static byte[] Deflate(byte[] data)
+        {
+            var m = new MemoryStream();
+            using (var d = new DeflateStream(m, CompressionMode.Compress, true)) d.Write(data, 0, data.Length);
+            return m.ToArray();
+        }
+
+        public static uint Crc(byte[] b) => Crc32.Update(0, b, 0, b.Length);
+
+        /// <summary>method 0 stores, 2 deflates; password turns on ZipCrypto.</summary>
+        public static byte[] Alz(IEnumerable<Item> items, int method = 0, string password = null)
+        {
+            var m = new MemoryStream();
+            var w = new BinaryWriter(m);
+            w.Write(0x015a4c41u); w.Write(0x000a0000u);
+            foreach (var it in items)
+            {
+                var name = Cp949.GetBytes(it.Name);
+                byte[] packed = it.Dir ? new byte[0] : method == 2 ? Deflate(it.Data) : it.Data;
+                byte[] enc = null;
+                if (password != null && !it.Dir)
+                {
+                    var keys = ZipCryptoStream.InitKeys(Encoding.UTF8.GetBytes(password));
+                    var hdr = new byte[12];
+                    new Random(1).NextBytes(hdr);
+                    hdr[11] = (byte)(Crc(it.Data) >> 24);
+                    enc = Encrypt(keys, hdr);
+                    packed = Encrypt(keys, packed);
+                }
+                w.Write(0x015a4c42u);
+                w.Write((ushort)name.Length);
+                w.Write((byte)(it.Dir ? 0x10 : 0x20));
+                w.Write(Dos(it.Local));
+                w.Write((byte)(it.Dir ? 0 : 0x40 | (enc != null ? 1 : 0)));
+                w.Write((byte)0);
+                if (!it.Dir)
+                {
+                    w.Write((byte)method); w.Write((byte)0);
+                    w.Write(Crc(it.Data));
+                    w.Write((uint)packed.Length); w.Write((uint)it.Data.Length);
+                }
+                w.Write(name);
+                if (enc != null) w.Write(enc);
+                w.Write(packed);
+            }
+            w.Write(0x015a4c43u);
+            w.Write(0x025a4c43u);
+            return m.ToArray();
+        }
+
+        /// <summary>ZipCrypto encryption, the inverse of ZipCryptoStream.DecryptInPlace.</summary>
+        public static byte[] Encrypt(uint[] keys, byte[] plain)
+        {
+            var o = new byte[plain.Length];
+            for (int i = 0; i < plain.Length; i++)
+            {
+                var c = new[] { plain[i] };
+                // Decrypting (0 ^ pad) gives the pad byte; the keys must then advance by the plain byte.
+                var probe = (uint[])keys.Clone();
+                var z = new byte[] { 0 };
+                ZipCryptoStream.DecryptInPlace(probe, z, 0, 1);
+                o[i] = (byte)(plain[i] ^ z[0]);
+                var step = new[] { o[i] };
+                ZipCryptoStream.DecryptInPlace(keys, step, 0, 1);
+            }
+            return o;
+        }
+    }
+}
