@@ -34,6 +34,28 @@ namespace GaltaLia.Tests
             return Extractor.Run(archive, o, ui, new ExtractProgress(), CancellationToken.None);
         }
 
+        /// <summary>Runs a tool of this machine (zip, 7z, bsdtar…) in dir; throws when it fails.</summary>
+        public static void Tool(string dir, string exe, params string[] args)
+        {
+            var psi = new System.Diagnostics.ProcessStartInfo(exe, string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
+            { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = System.Diagnostics.Process.Start(psi))
+            {
+                string err = p.StandardError.ReadToEnd() + p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                if (p.ExitCode != 0) throw new InvalidOperationException(exe + " failed: " + err);
+            }
+        }
+
+        /// <summary>Files under a folder as "relative/path" → text.</summary>
+        public static Dictionary<string, string> Tree(string dir)
+        {
+            var d = new Dictionary<string, string>();
+            foreach (var f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
+                d[f.Substring(dir.Length + 1)] = File.ReadAllText(f);
+            return d;
+        }
+
         public static string Data(string name)
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
