@@ -2176,7 +2176,7 @@ namespace GaltaLia
                     while (gz.Read(buf, 0, buf.Length) > 0) ct.ThrowIfCancellationRequested();
                 }
             }
-            catch (InvalidDataException)
+            catch (Exception e) when (e is InvalidDataException || e is IOException)
             {
                 // Any decompression error is reported as a failed check. Nothing has been
                 // extracted yet at this point.

@@ -56,16 +56,8 @@ namespace GaltaLia.Tests
             return d;
         }
 
-        public static string Data(string name)
-        {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            for (var d = new DirectoryInfo(dir); d != null; d = d.Parent)
-            {
-                var p = System.IO.Path.Combine(d.FullName, "shared", "testdata", name);
-                if (File.Exists(p)) return p;
-            }
-            throw new FileNotFoundException(name);
-        }
+        /// <summary>A test archive from data/ (see data/README.md).</summary>
+        public static string Data(string name) => System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", name);
     }
 
     /// <summary>Writes ALZ and EGG archives byte by byte, after the layout AlzEgg.cs reads.</summary>
