@@ -237,11 +237,11 @@ namespace GaltaLia
         static string Name(byte[] h, int at, int len, bool unicode)
         {
             int zero = Array.IndexOf(h, (byte)0, at, len);
-            if (!unicode || zero < 0) return ZipReader.Cp949.GetString(h, at, len);
+            if (!unicode || zero < 0) return Plain(h, at, len);
             int oemLen = zero - at;
             int p = zero + 1, end = at + len;
             var sb = new StringBuilder();
-            if (p >= end) return ZipReader.Cp949.GetString(h, at, oemLen);
+            if (p >= end) return Plain(h, at, oemLen);
             int high = h[p++] << 8, flagBits = 0, ops = 0;
             while (p < end)
             {
@@ -266,6 +266,15 @@ namespace GaltaLia
                 }
             }
             return sb.ToString();
+        }
+
+        static readonly Encoding Utf8Strict = new UTF8Encoding(false, true);
+
+        /// <summary>A name without its Unicode form: UTF-8 when it reads as such (RAR for Unix), else CP949.</summary>
+        static string Plain(byte[] h, int at, int len)
+        {
+            try { return Utf8Strict.GetString(h, at, len); }
+            catch (DecoderFallbackException) { return ZipReader.Cp949.GetString(h, at, len); }
         }
 
         static DateTime DosToUtc(uint dt)
