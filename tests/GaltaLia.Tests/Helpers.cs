@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Text;
 using System.Threading;
 
@@ -127,6 +128,83 @@ namespace GaltaLia.Tests
             w.Write(0x015a4c43u);
             w.Write(0x025a4c43u);
             return m.ToArray();
+        }
+
+        /// <summary>
+        /// An EGG archive. method per block: 0 store, 1 deflate, 2 bzip2 (packed by the bzip2 tool);
+        /// aes256Password encrypts each block; solid puts every file's data in one block.
+        /// </summary>
+        public static byte[] Egg(IList<Item> items, int method = 1, string aes256Password = null, bool solid = false)
+        {
+            const uint Egg = 0x41474745, File = 0x0A8590E3, Name = 0x0A8591AC, Win = 0x2C86950B, Encrypt = 0x08D1470F,
+                       Block = 0x02B50C13, End = 0x08E28222, Solid = 0x24E5A060;
+            var m = new MemoryStream();
+            var w = new BinaryWriter(m);
+            w.Write(Egg); w.Write((ushort)0x0100); w.Write(0x12345678u); w.Write(0u);
+            if (solid) { w.Write(Solid); w.Write((byte)0); w.Write((ushort)0); }
+            w.Write(End);
+            uint index = 0;
+            foreach (var it in items)
+            {
+                w.Write(File); w.Write(index++); w.Write((long)it.Data.Length);
+                var name = Encoding.UTF8.GetBytes(it.Name);
+                w.Write(Name); w.Write((byte)0); w.Write((ushort)name.Length); w.Write(name);
+                w.Write(Win); w.Write((byte)0); w.Write((ushort)9); w.Write(it.Local.ToUniversalTime().ToFileTimeUtc()); w.Write((byte)(it.Dir ? 0x80 : 0x20));
+                byte[] packed = Pack(it.Data, method), encHeader = null;
+                if (aes256Password != null && !it.Dir && !solid) packed = Aes256(aes256Password, packed, out encHeader);
+                if (encHeader != null) { w.Write(Encrypt); w.Write((byte)0); w.Write((ushort)(1 + encHeader.Length)); w.Write((byte)2); w.Write(encHeader); }
+                w.Write(End);
+                if (!solid && !it.Dir) WriteBlock(w, method, it.Data, packed);
+            }
+            if (solid)
+            {
+                var all = items.SelectMany(i => i.Data).ToArray();
+                WriteBlock(w, method, all, Pack(all, method));
+            }
+            w.Write(End);
+            return m.ToArray();
+
+            void WriteBlock(BinaryWriter bw, int meth, byte[] data, byte[] packedData)
+            {
+                bw.Write(Block); bw.Write((byte)meth); bw.Write((byte)0);
+                bw.Write((uint)data.Length); bw.Write((uint)packedData.Length); bw.Write(Crc(data)); bw.Write(End);
+                bw.Write(packedData);
+            }
+        }
+
+        static byte[] Pack(byte[] data, int method)
+        {
+            if (method == 0) return data;
+            if (method == 1) return Deflate(data);
+            var psi = new System.Diagnostics.ProcessStartInfo("bzip2", "-c") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (var p = System.Diagnostics.Process.Start(psi))
+            {
+                var outs = new MemoryStream();
+                var reader = p.StandardOutput.BaseStream.CopyToAsync(outs);
+                p.StandardInput.BaseStream.Write(data, 0, data.Length);
+                p.StandardInput.Close();
+                reader.Wait(); p.WaitForExit();
+                return outs.ToArray();
+            }
+        }
+
+        /// <summary>WinZip-style AES-256 (CTR) as EGG stores it: salt, verifier and MAC in the header.</summary>
+        static byte[] Aes256(string password, byte[] plain, out byte[] header)
+        {
+            var salt = new byte[16];
+            new Random(7).NextBytes(salt);
+            byte[] k;
+            using (var kdf = new System.Security.Cryptography.Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), salt, 1000)) k = kdf.GetBytes(66);
+            var enc = k.Take(32).ToArray();
+            var mac = k.Skip(32).Take(32).ToArray();
+            // The decrypting stream over zeros yields the key stream.
+            var pad = new byte[plain.Length];
+            using (var s = new WinZipAesStream(new MemoryStream(new byte[plain.Length]), new MemoryStream(), enc, mac)) SevenZip.ReadUpTo(s, pad);
+            var cipher = plain.Select((b, i) => (byte)(b ^ pad[i])).ToArray();
+            byte[] tag;
+            using (var h = new System.Security.Cryptography.HMACSHA1(mac)) tag = h.ComputeHash(cipher);
+            header = salt.Concat(k.Skip(64).Take(2)).Concat(tag.Take(10)).ToArray();
+            return cipher;
         }
 
         /// <summary>ZipCrypto encryption, the inverse of ZipCryptoStream.DecryptInPlace.</summary>
