@@ -58,7 +58,7 @@ namespace GaltaLia
                         Sub(verb, "4pick", "다른 곳에 풀기…", Cmd(exe, @"--x pick ""%1"""));
                     }
                     using (var cand = root.CreateSubKey(ext + @"\OpenWithProgids"))
-                        cand.SetValue(ProgId, new byte[0], RegistryValueKind.None);
+                        cand.SetValue(ProgId, new byte[0], Type.GetType("Mono.Runtime") == null ? RegistryValueKind.None : RegistryValueKind.Binary);
                 }
 
                 using (var pid = root.CreateSubKey(ProgId))
