@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")"
 need=()
-for pkg in mono-complete xvfb libarchive13 gcc fonts-nanum p7zip-full libarchive-tools zip; do
+for pkg in mono-complete xvfb libarchive13 gcc fonts-nanum p7zip-full libarchive-tools zip bzip2 xz-utils; do
   dpkg -s "$pkg" >/dev/null 2>&1 || need+=("$pkg")
 done
 if [ ${#need[@]} -gt 0 ]; then

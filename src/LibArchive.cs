@@ -182,7 +182,7 @@ namespace GaltaLia
     }
 
     /// <summary>The current entry's data, moving the progress by the packed bytes libarchive read.</summary>
-    public sealed class LibArchiveDataStream : Stream
+    public sealed class LibArchiveDataStream : ReadStream
     {
         readonly IntPtr _arc;
         readonly ExtractProgress _prog;
@@ -205,13 +205,6 @@ namespace GaltaLia
             return (int)n;
         }
 
-        public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 
     /// <summary>
@@ -288,7 +281,7 @@ namespace GaltaLia
     /// Decompresses one stream (bzip2, LZMA alone, XZ) through libarchive's raw format; prefix and
     /// suffix are put around the packed bytes (a header or footer the packed data lacks).
     /// </summary>
-    public sealed class LibFilterStream : Stream
+    public sealed class LibFilterStream : ReadStream
     {
         IntPtr _arc;
         readonly LibStreamSource _src;
@@ -333,16 +326,9 @@ namespace GaltaLia
             base.Dispose(disposing);
         }
 
-        public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
 
         /// <summary>prefix, then the packed stream, then suffix.</summary>
-        sealed class Joined : Stream
+        sealed class Joined : ReadStream
         {
             readonly Stream[] _parts;
             int _i;
@@ -360,13 +346,6 @@ namespace GaltaLia
                 return 0;
             }
             protected override void Dispose(bool disposing) { if (disposing) _parts[1].Dispose(); base.Dispose(disposing); }
-            public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
-            public override long Length => throw new NotSupportedException();
-            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-            public override void Flush() { }
-            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-            public override void SetLength(long value) => throw new NotSupportedException();
-            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
         }
     }
 }

@@ -23,7 +23,7 @@ namespace GaltaLia
     /// A bounded pipe between one writer thread and one reader. Write waits while it is full, Read
     /// while it is empty. Complete ends the writing side; the reader disposing it stops the writer.
     /// </summary>
-    public sealed class BlockingPipe : Stream
+    public sealed class BlockingPipe : ReadStream
     {
         readonly byte[] _ring;
         int _start, _count;
@@ -80,12 +80,7 @@ namespace GaltaLia
             base.Dispose(disposing);
         }
 
-        public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => true;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
+        public override bool CanWrite => true;
     }
 
     public sealed class Rar4Entry
@@ -311,7 +306,7 @@ namespace GaltaLia
         /// <summary>The current entry's packed bytes, through every volume it spans.</summary>
         public Stream OpenData() { return new Data(this); }
 
-        sealed class Data : Stream
+        sealed class Data : ReadStream
         {
             readonly Rar4Reader _r;
             public Data(Rar4Reader r) { _r = r; }
@@ -324,28 +319,14 @@ namespace GaltaLia
                 _r._left -= n;
                 return n;
             }
-            public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
-            public override long Length => throw new NotSupportedException();
-            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-            public override void Flush() { }
-            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-            public override void SetLength(long value) => throw new NotSupportedException();
-            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
         }
     }
 
     /// <summary>The unpacked bytes of the file Rar29Unpack was started on.</summary>
-    internal sealed class Rar29Stream : Stream
+    internal sealed class Rar29Stream : ReadStream
     {
         readonly Rar29Unpack _u;
         public Rar29Stream(Rar29Unpack u) { _u = u; }
         public override int Read(byte[] buffer, int offset, int count) => _u.Read(buffer, offset, count);
-        public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 }

@@ -7,7 +7,7 @@ using System.Text;
 namespace GaltaLia
 {
     /// <summary>Exactly size bytes of the inner stream: more is not read, fewer is damage.</summary>
-    public sealed class SzExact : Stream
+    public sealed class SzExact : ReadStream
     {
         readonly Stream _s;
         long _left;
@@ -21,13 +21,6 @@ namespace GaltaLia
             return n;
         }
         protected override void Dispose(bool disposing) { if (disposing) _s.Dispose(); base.Dispose(disposing); }
-        public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 
     /// <summary>A 7z branch-converter filter, decoding in place.</summary>
@@ -38,7 +31,7 @@ namespace GaltaLia
     }
 
     /// <summary>Runs a filter over the inner stream; bytes a filter holds back wait for more data.</summary>
-    public sealed class SzFilterStream : Stream
+    public sealed class SzFilterStream : ReadStream
     {
         readonly Stream _s;
         readonly SzFilter _f;
@@ -74,13 +67,6 @@ namespace GaltaLia
         }
 
         protected override void Dispose(bool disposing) { if (disposing) _s.Dispose(); base.Dispose(disposing); }
-        public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 
     /// <summary>x86 BCJ: E8/E9 call and jump targets back from absolute to relative.</summary>
@@ -236,7 +222,7 @@ namespace GaltaLia
     /// x86 BCJ2: the main stream with E8/E9/Jcc targets taken out into the call and jump streams;
     /// a range coder says for each candidate whether its target was taken out.
     /// </summary>
-    public sealed class SzBcj2Stream : Stream
+    public sealed class SzBcj2Stream : ReadStream
     {
         readonly Stream _main, _call, _jump, _rc;
         readonly ushort[] _prob = new ushort[258];
@@ -298,17 +284,10 @@ namespace GaltaLia
             if (disposing) { _main.Dispose(); _call.Dispose(); _jump.Dispose(); _rc.Dispose(); }
             base.Dispose(disposing);
         }
-        public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 
     /// <summary>7z's PPMd (variant H) through Ppmd7: props hold the order and the model size.</summary>
-    public sealed class SzPpmdStream : Stream
+    public sealed class SzPpmdStream : ReadStream
     {
         readonly Stream _s;
         readonly Ppmd7 _ppmd;
@@ -341,13 +320,6 @@ namespace GaltaLia
             if (disposing) { _ppmd.Dispose(); _s.Dispose(); }
             base.Dispose(disposing);
         }
-        public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 
     /// <summary>

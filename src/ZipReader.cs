@@ -324,7 +324,7 @@ namespace GaltaLia
         }
 
         /// <summary>Checks the AES MAC once the data above it has been read to its end.</summary>
-        sealed class MacCheck : Stream
+        sealed class MacCheck : ReadStream
         {
             readonly Stream _s;
             readonly WinZipAesStream _aes;
@@ -343,18 +343,11 @@ namespace GaltaLia
                 return n;
             }
             protected override void Dispose(bool disposing) { if (disposing) _s.Dispose(); base.Dispose(disposing); }
-            public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
-            public override long Length => throw new NotSupportedException();
-            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-            public override void Flush() { }
-            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-            public override void SetLength(long value) => throw new NotSupportedException();
-            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
         }
     }
 
     /// <summary>Traditional ZIP encryption (ZipCrypto), decrypting as it reads.</summary>
-    public sealed class ZipCryptoStream : Stream
+    public sealed class ZipCryptoStream : ReadStream
     {
         static readonly uint[] Table = Enumerable.Range(0, 256).Select(n =>
         {
@@ -404,20 +397,13 @@ namespace GaltaLia
         }
 
         protected override void Dispose(bool disposing) { if (disposing) _s.Dispose(); base.Dispose(disposing); }
-        public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 
     /// <summary>
     /// WinZip AE encryption: AES in counter mode (little-endian counter from 1) over the data, with
     /// HMAC-SHA1 of the encrypted bytes, whose first 10 bytes Verify compares with the stored MAC.
     /// </summary>
-    public sealed class WinZipAesStream : Stream
+    public sealed class WinZipAesStream : ReadStream
     {
         readonly Stream _data, _mac;
         readonly ICryptoTransform _ecb;
@@ -468,12 +454,5 @@ namespace GaltaLia
             if (disposing) { _data.Dispose(); _mac.Dispose(); _ecb.Dispose(); _hmac.Dispose(); }
             base.Dispose(disposing);
         }
-        public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Flush() { }
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 }
