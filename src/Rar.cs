@@ -28,7 +28,6 @@ namespace GaltaLia
         readonly byte[] _ring;
         int _start, _count;
         bool _completed, _closed;
-        Exception _error;
 
         public BlockingPipe(int capacity) { _ring = new byte[capacity]; }
 
@@ -54,11 +53,7 @@ namespace GaltaLia
             lock (_ring)
             {
                 while (_count == 0 && !_completed && !_closed) Monitor.Wait(_ring);
-                if (_count == 0)
-                {
-                    if (_error != null && !_closed) throw new IOException(_error.Message, _error);
-                    return 0;
-                }
+                if (_count == 0) return 0;
                 int n = Math.Min(count, Math.Min(_count, _ring.Length - _start));
                 Buffer.BlockCopy(_ring, _start, buffer, offset, n);
                 _start = (_start + n) % _ring.Length;
@@ -68,10 +63,13 @@ namespace GaltaLia
             }
         }
 
-        /// <summary>No more writes; error, when not null, reaches the reader once the data is read.</summary>
+        /// <summary>
+        /// No more writes: the reader gets the end of the data. Why the writer stopped (error) reaches
+        /// the caller through the writer itself (RarProducer.Error), not through the data.
+        /// </summary>
         public void Complete(Exception error)
         {
-            lock (_ring) { _completed = true; _error = error; Monitor.PulseAll(_ring); }
+            lock (_ring) { _completed = true; Monitor.PulseAll(_ring); }
         }
 
         protected override void Dispose(bool disposing)

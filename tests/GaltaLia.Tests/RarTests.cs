@@ -107,7 +107,7 @@ namespace GaltaLia.Tests
 
             var failing = new BlockingPipe(16);
             failing.Complete(new InvalidDataException("broken"));
-            Assert.Throws<IOException>(() => failing.ReadByte());
+            Assert.Equal(-1, failing.ReadByte());
 
             var closed = new BlockingPipe(16);
             var blocked = Task.Run(() => closed.Write(data, 0, data.Length));
