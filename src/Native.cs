@@ -14,19 +14,19 @@ namespace GaltaLia
         const uint BackupSemantics = 0x02000000;
         const int ErrorFileNotFound = 2, ErrorPathNotFound = 3;
 
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, Pack = 4)]
         struct FileInfoByHandle
         {
             public uint Attributes;
-            public long Creation, Access, Write;
+            public long Creation, Access, Write;   // FILETIME: 4-byte aligned, hence Pack = 4
             public uint Volume, SizeHigh, SizeLow, Links, IndexHigh, IndexLow;
         }
 
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 4)]
         struct FindData
         {
             public uint Attributes;
-            public long Creation, Access, Write;
+            public long Creation, Access, Write;   // FILETIME: 4-byte aligned, hence Pack = 4
             public uint SizeHigh, SizeLow, Reserved0, Reserved1;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)] public string Name;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 14)] public string AltName;

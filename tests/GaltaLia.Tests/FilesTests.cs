@@ -77,6 +77,23 @@ namespace GaltaLia.Tests
         }
 
         [Fact]
+        public void NothingIsWrittenThroughALinkInTheOutputFolder()
+        {
+            using (var t = new TempDir())
+            {
+                Directory.CreateDirectory(t["elsewhere"]);
+                Directory.CreateDirectory(t["out"]);
+                Run.Tool(t["out"], "ln", "-s", t["elsewhere"], "sub");
+                var arc = Alz(t, "x.alz", AeWriter.File("sub/a.txt", "A"), AeWriter.File("b.txt", "B"));
+                var (code, output) = Run.Cli("--here", "-o", t["out"], arc);
+                Assert.Equal(1, code);
+                Assert.Contains("sub/a.txt — 대상 폴더 안의 연결(정션·링크)을 거쳐 쓰지 않음", output);
+                Assert.Empty(Directory.GetFiles(t["elsewhere"]));
+                Assert.Equal("B", System.IO.File.ReadAllText(t["out/b.txt"]));
+            }
+        }
+
+        [Fact]
         public void ZoneMarkIsCopiedUnlessTurnedOff()
         {
             using (var t = new TempDir())
