@@ -26,7 +26,8 @@ namespace GaltaLia.Tests
         {
             using (var t = new TempDir())
             {
-                Run.Tool(Source(t), "zip", "-qr", "-n", ".txt", t["x.zip"], ".");
+                // -fz: Zip64 end records and size fields; -n .txt: those stored, the rest deflated.
+                Run.Tool(Source(t), "zip", "-qr", "-fz", "-n", ".txt", t["x.zip"], ".");
                 var r = Run.Extract(t["x.zip"], new ExtractOptions { DestRoot = t["out"] });
                 Assert.Equal("보따리 ZIP 엔진", r.Engine);
                 Assert.Equal(Run.Tree(t["src"]), Run.Tree(t["out/x"]));
@@ -49,6 +50,53 @@ namespace GaltaLia.Tests
                 Assert.Equal("사진/여름.txt", File.ReadAllText(t["out/k/사진/여름.txt"]));
                 Assert.Equal("문서.txt", File.ReadAllText(t["out/k/문서.txt"]));
             }
+        }
+
+        [Fact]
+        public void UnicodePathFieldNamesTheEntryWhenItMatchesTheRawName()
+        {
+            using (var t = new TempDir())
+            {
+                var raw = Encoding.ASCII.GetBytes("__.txt");
+                var data = Encoding.ASCII.GetBytes("data");
+                File.WriteAllBytes(t["u.zip"], OneEntryZip(raw, data, UnicodePath(Crc32.Update(0, raw, 0, raw.Length), "한글.txt")));
+                var e = ZipReader.TryOpen(t["u.zip"], false, null).Entries.Single();
+                Assert.True(e.NameFromExtra);
+                Assert.Equal("한글.txt", e.Name);
+                Run.Extract(t["u.zip"], new ExtractOptions { DestRoot = t["out"] });
+                Assert.Equal("data", File.ReadAllText(t["out/한글.txt"]));
+                // A field written for another name (its CRC differs) is not believed.
+                File.WriteAllBytes(t["v.zip"], OneEntryZip(raw, data, UnicodePath(1234, "한글.txt")));
+                Assert.Equal("__.txt", ZipReader.TryOpen(t["v.zip"], false, null).Entries.Single().Name);
+            }
+        }
+
+        static byte[] UnicodePath(uint crc, string name)
+        {
+            var u = Encoding.UTF8.GetBytes(name);
+            var m = new MemoryStream();
+            var w = new BinaryWriter(m);
+            w.Write((ushort)0x7075); w.Write((ushort)(5 + u.Length)); w.Write((byte)1); w.Write(crc); w.Write(u);
+            return m.ToArray();
+        }
+
+        /// <summary>A stored one-entry ZIP whose central record carries the given extra field.</summary>
+        static byte[] OneEntryZip(byte[] name, byte[] data, byte[] extra)
+        {
+            uint crc = Crc32.Update(0, data, 0, data.Length);
+            var m = new MemoryStream();
+            var w = new BinaryWriter(m);
+            w.Write(0x04034B50u); w.Write((ushort)10); w.Write((ushort)0); w.Write((ushort)0); w.Write(0x52210000u);
+            w.Write(crc); w.Write(data.Length); w.Write(data.Length); w.Write((ushort)name.Length); w.Write((ushort)0);
+            w.Write(name); w.Write(data);
+            long cd = m.Position;
+            w.Write(0x02014B50u); w.Write((ushort)20); w.Write((ushort)10); w.Write((ushort)0); w.Write((ushort)0); w.Write(0x52210000u);
+            w.Write(crc); w.Write(data.Length); w.Write(data.Length); w.Write((ushort)name.Length); w.Write((ushort)extra.Length);
+            w.Write((ushort)0); w.Write((ushort)0); w.Write((ushort)0); w.Write(0u); w.Write(0u);
+            w.Write(name); w.Write(extra);
+            long end = m.Position;
+            w.Write(0x06054B50u); w.Write(0u); w.Write((ushort)1); w.Write((ushort)1); w.Write((uint)(end - cd)); w.Write((uint)cd); w.Write((ushort)0);
+            return m.ToArray();
         }
 
         [Fact]
