@@ -117,6 +117,18 @@ namespace GaltaLia
             return list;
         }
 
+        /// <summary>
+        /// archive_read_data into buffer at offset; tmp holds the bytes on the way when offset is
+        /// not 0 (archive_read_data writes at the start of the array it is given).
+        /// </summary>
+        internal static long ReadData(IntPtr arc, byte[] buffer, int offset, int count, ref byte[] tmp)
+        {
+            byte[] into = offset == 0 ? buffer : (tmp == null || tmp.Length < count ? tmp = new byte[count] : tmp);
+            long n = (long)archive_read_data(arc, into, (UIntPtr)(uint)count);
+            if (n > 0 && into != buffer) Buffer.BlockCopy(into, 0, buffer, offset, (int)n);
+            return n;
+        }
+
         public static string Error(IntPtr arc)
         {
             return Narrow(archive_error_string(arc)) ?? "libarchive 가 까닭을 알리지 않은 오류";
@@ -197,10 +209,8 @@ namespace GaltaLia
         public override int Read(byte[] buffer, int offset, int count)
         {
             if (count <= 0) return 0;
-            byte[] into = offset == 0 ? buffer : (_tmp == null || _tmp.Length < count ? _tmp = new byte[count] : _tmp);
-            long n = (long)LibArchive.archive_read_data(_arc, into, (UIntPtr)(uint)count);
+            long n = LibArchive.ReadData(_arc, buffer, offset, count, ref _tmp);
             if (n < 0) throw new LibArchiveDataException(LibArchive.Error(_arc));
-            if (into != buffer) Buffer.BlockCopy(into, 0, buffer, offset, (int)n);
             if (_prog != null) _prog.Done = _baseDone + Math.Min(LibArchive.archive_filter_bytes(_arc, -1), _arcLen);
             return (int)n;
         }
@@ -285,6 +295,7 @@ namespace GaltaLia
     {
         IntPtr _arc;
         readonly LibStreamSource _src;
+        byte[] _tmp;
 
         public LibFilterStream(Stream packed, byte[] prefix, byte[] suffix)
         {
@@ -312,10 +323,8 @@ namespace GaltaLia
         public override int Read(byte[] buffer, int offset, int count)
         {
             if (count <= 0) return 0;
-            var tmp = offset == 0 ? buffer : new byte[count];
-            long n = (long)LibArchive.archive_read_data(_arc, tmp, (UIntPtr)(uint)count);
+            long n = LibArchive.ReadData(_arc, buffer, offset, count, ref _tmp);
             if (n < 0) Fail();
-            if (tmp != buffer) Buffer.BlockCopy(tmp, 0, buffer, offset, (int)n);
             return (int)n;
         }
 

@@ -150,6 +150,17 @@ namespace GaltaLia
             return h;
         }
 
+        /// <summary>
+        /// The bytes that follow a block header: ADD_SIZE when flagged, with the high 32 bits of a
+        /// file or service block (0x74, 0x7A) that has the large flag.
+        /// </summary>
+        static long DataSize(byte[] h, int type, int flags)
+        {
+            long add = (flags & 0x8000) != 0 && h.Length >= 11 ? BitConverter.ToUInt32(h, 7) : 0;
+            if ((type == 0x74 || type == 0x7A) && (flags & 0x0100) != 0 && h.Length >= 36) add |= (long)BitConverter.ToUInt32(h, 32) << 32;
+            return add;
+        }
+
         void Skip(long n)
         {
             while (n > 0)
@@ -174,25 +185,23 @@ namespace GaltaLia
                 var h = ReadHeader();
                 if (h == null) return null;
                 int type = h[2], flags = BitConverter.ToUInt16(h, 3);
-                long add = (flags & 0x8000) != 0 && h.Length >= 11 ? BitConverter.ToUInt32(h, 7) : 0;
+                long size = DataSize(h, type, flags);
                 if (type == 0x74 && h.Length >= 32)
                 {
-                    var e = Parse(h, flags, out long packed);
+                    var e = Parse(h, flags);
                     e.Index = _files++;
                     // A file continued from a volume before this one cannot be read from here.
-                    if ((flags & 0x01) != 0) { Skip(packed); continue; }
-                    _cur = e; _left = packed; _more = (flags & 0x02) != 0;
+                    if ((flags & 0x01) != 0) { Skip(size); continue; }
+                    _cur = e; _left = size; _more = (flags & 0x02) != 0;
                     return e;
                 }
                 if (type == 0x7B && (flags & 0x0001) == 0) return null;
-                if (type == 0x7A && (flags & 0x0100) != 0 && h.Length >= 36) add |= (long)BitConverter.ToUInt32(h, 32) << 32;
-                Skip(add);
+                Skip(size);
             }
         }
 
-        static Rar4Entry Parse(byte[] h, int flags, out long packed)
+        static Rar4Entry Parse(byte[] h, int flags)
         {
-            packed = BitConverter.ToUInt32(h, 7);
             long unp = BitConverter.ToUInt32(h, 11);
             int hostOs = h[15];
             uint attr = BitConverter.ToUInt32(h, 28);
@@ -201,7 +210,6 @@ namespace GaltaLia
             if ((flags & 0x0100) != 0)
             {
                 if (h.Length < 40) throw Bad();
-                packed |= (long)BitConverter.ToUInt32(h, 32) << 32;
                 unp |= (long)BitConverter.ToUInt32(h, 36) << 32;
                 at = 40;
             }
@@ -291,13 +299,12 @@ namespace GaltaLia
                 if (type == 0x74 && h.Length >= 32)
                 {
                     if ((flags & 0x01) == 0) throw new InvalidDataException("RAR 의 다음 조각이 이어지지 않습니다.");
-                    _left = BitConverter.ToUInt32(h, 7) | ((flags & 0x0100) != 0 && h.Length >= 36 ? (long)BitConverter.ToUInt32(h, 32) << 32 : 0);
+                    _left = DataSize(h, type, flags);
                     _more = (flags & 0x02) != 0;
                     if (!_more) _cur.Crc = BitConverter.ToUInt32(h, 16);
                     return true;
                 }
-                long add = (flags & 0x8000) != 0 && h.Length >= 11 ? BitConverter.ToUInt32(h, 7) : 0;
-                Skip(add);
+                Skip(DataSize(h, type, flags));
             }
         }
 

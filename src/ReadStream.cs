@@ -16,4 +16,20 @@ namespace GaltaLia
         public override void SetLength(long value) => throw new NotSupportedException();
         public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
+
+    /// <summary>A read-only stream of known length that seeks by keeping its own position.</summary>
+    public abstract class SeekableReadStream : ReadStream
+    {
+        protected long Pos;
+        public override bool CanSeek => true;
+        public abstract override long Length { get; }
+        public override long Position { get => Pos; set => Seek(value, SeekOrigin.Begin); }
+
+        public override long Seek(long offset, SeekOrigin origin)
+        {
+            long p = origin == SeekOrigin.Begin ? offset : origin == SeekOrigin.Current ? Pos + offset : Length + offset;
+            if (p < 0) throw new IOException("스트림 앞보다 앞으로 갈 수 없습니다.");
+            return Pos = p;
+        }
+    }
 }

@@ -114,13 +114,12 @@ namespace GaltaLia
     }
 
     /// <summary>One read-only, seekable stream over the parts of a split archive, in order.</summary>
-    public sealed class VolumeStream : Stream
+    public sealed class VolumeStream : SeekableReadStream
     {
         readonly List<VolumePart> _parts;
         readonly long[] _starts;
         readonly FileStream[] _files;
         readonly long _length;
-        long _pos;
 
         public VolumeStream(List<VolumePart> parts)
         {
@@ -132,25 +131,18 @@ namespace GaltaLia
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            if (count <= 0 || _pos >= _length) return 0;
-            int i = Array.BinarySearch(_starts, _pos);
+            if (count <= 0 || Pos >= _length) return 0;
+            int i = Array.BinarySearch(_starts, Pos);
             if (i < 0) i = ~i - 1;
             // Skip empty parts that share a start.
-            while (i < _parts.Count - 1 && _starts[i + 1] <= _pos) i++;
+            while (i < _parts.Count - 1 && _starts[i + 1] <= Pos) i++;
             var f = _files[i] ??= new FileStream(_parts[i].Path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536, FileOptions.RandomAccess);
-            long inPart = _pos - _starts[i];
+            long inPart = Pos - _starts[i];
             if (f.Position != inPart) f.Position = inPart;
             int n = f.Read(buffer, offset, (int)Math.Min(count, _parts[i].Length - inPart));
             if (n <= 0) throw new EndOfStreamException("나눈 압축의 조각이 적힌 크기보다 짧습니다: " + _parts[i].Path);
-            _pos += n;
+            Pos += n;
             return n;
-        }
-
-        public override long Seek(long offset, SeekOrigin origin)
-        {
-            long p = origin == SeekOrigin.Begin ? offset : origin == SeekOrigin.Current ? _pos + offset : _length + offset;
-            if (p < 0) throw new IOException("스트림 앞보다 앞으로 갈 수 없습니다.");
-            return _pos = p;
         }
 
         protected override void Dispose(bool disposing)
@@ -159,25 +151,17 @@ namespace GaltaLia
             base.Dispose(disposing);
         }
 
-        public override bool CanRead => true;
-        public override bool CanSeek => true;
-        public override bool CanWrite => false;
         public override long Length => _length;
-        public override long Position { get => _pos; set => Seek(value, SeekOrigin.Begin); }
-        public override void Flush() { }
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 
     /// <summary>
     /// A window [offset, offset+length) on a shared base stream. Each keeps its own position and
     /// seeks the base before every read, so several can be read in turn; the base is not closed.
     /// </summary>
-    public sealed class SubStream : Stream
+    public sealed class SubStream : SeekableReadStream
     {
         readonly Stream _base;
         readonly long _offset, _length;
-        long _pos;
 
         public SubStream(Stream baseStream, long offset, long length)
         {
@@ -186,28 +170,14 @@ namespace GaltaLia
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            long left = _length - _pos;
+            long left = _length - Pos;
             if (left <= 0 || count <= 0) return 0;
-            if (_base.Position != _offset + _pos) _base.Position = _offset + _pos;
+            if (_base.Position != _offset + Pos) _base.Position = _offset + Pos;
             int n = _base.Read(buffer, offset, (int)Math.Min(count, left));
-            _pos += n;
+            Pos += n;
             return n;
         }
 
-        public override long Seek(long offset, SeekOrigin origin)
-        {
-            long p = origin == SeekOrigin.Begin ? offset : origin == SeekOrigin.Current ? _pos + offset : _length + offset;
-            if (p < 0) throw new IOException("스트림 앞보다 앞으로 갈 수 없습니다.");
-            return _pos = p;
-        }
-
-        public override bool CanRead => true;
-        public override bool CanSeek => true;
-        public override bool CanWrite => false;
         public override long Length => _length;
-        public override long Position { get => _pos; set => Seek(value, SeekOrigin.Begin); }
-        public override void Flush() { }
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 }

@@ -30,6 +30,8 @@ namespace GaltaLia
         public uint DosDateTime;
 
         internal long PackedSize;
+        /// <summary>Where the data starts, found from the local header when listed; -1 if not found.</summary>
+        internal long DataOffset = -1;
         internal int Method;
         internal int Flags;
         /// <summary>WinZip AES strength (1, 2, 3 for 128, 192, 256 bits) and the method under it.</summary>
@@ -208,7 +210,7 @@ namespace GaltaLia
             foreach (var e in info.Entries)
             {
                 string why = null;
-                long start = DataStart(fs, e, head);
+                long start = e.DataOffset = DataStart(fs, e, head);
                 if (start < 0) why = "로컬 머리가 손상됐습니다";
                 else if (e.PackedSize < 0 || start + e.PackedSize > cdOffset) why = "자료가 중앙 목록 밖을 가리킵니다(잘렸거나 손상)";
                 else spans.Add(new KeyValuePair<long, ZipEntry>(start + e.PackedSize, e));
@@ -256,7 +258,7 @@ namespace GaltaLia
         /// <summary>The entry's unpacked data; WrongPasswordException when no password form opens it.</summary>
         public static Stream OpenEntry(Stream fs, ZipArchiveInfo zip, ZipEntry e, string password)
         {
-            long start = DataStart(fs, e, new byte[30]);
+            long start = e.DataOffset;
             if (start < 0) throw Bad("로컬 머리가 손상됐습니다.");
             Stream data = new SubStream(fs, start, e.PackedSize);
             if (e.IsDirectory || e.PackedSize == 0 && !e.Encrypted) return new MemoryStream(new byte[0]);

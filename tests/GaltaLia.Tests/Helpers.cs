@@ -213,7 +213,6 @@ namespace GaltaLia.Tests
             var o = new byte[plain.Length];
             for (int i = 0; i < plain.Length; i++)
             {
-                var c = new[] { plain[i] };
                 // Decrypting (0 ^ pad) gives the pad byte; the keys must then advance by the plain byte.
                 var probe = (uint[])keys.Clone();
                 var z = new byte[] { 0 };
