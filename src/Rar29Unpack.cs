@@ -1033,8 +1033,8 @@ namespace GaltaLia
                             if (lowDist == 16)
                             {
                                 // Low code 16 repeats the previous low bits for this match and the
-                                // next 14 matches.
-                                _lowDistRep = 14;
+                                // next 15 matches.
+                                _lowDistRep = 15;
                                 dist += _prevLowDist;
                             }
                             else

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -91,6 +92,69 @@ namespace GaltaLia.Tests
                 }
                 Assert.True(File.Exists(t["own/rar_unicode.rar/rar_unicode/abcdefghijklmnopqrsテスト.txt"]));
                 Assert.True(File.Exists(t["own/rar_unicode.rar/rar_unicode/表だよ/漢字長いファイル名long-filename-in-漢字.txt"]));
+            }
+        }
+
+        /// <summary>
+        /// A RAR 2.9 LZ block written bit by bit after Rar29Unpack.ReadTables: 64 literals, then
+        /// 18 matches of length 3 whose distance slot 10 takes its low bits from the low-distance
+        /// table. Low code 16 repeats the previous low bits for that match and the next 15.
+        /// </summary>
+        [Fact]
+        public void OwnRar4EngineRepeatsTheLowDistanceForFifteenMatches()
+        {
+            var bits = new System.Collections.Generic.List<bool>();
+            void Put(int v, int n) { for (int i = n - 1; i >= 0; i--) bits.Add((v >> i & 1) != 0); }
+            Put(0, 2);                                              // LZ, fresh tables
+            for (int i = 0; i < 20; i++) Put(i == 1 || i == 2 || i == 18 || i == 19 ? 2 : 0, 4);
+            var lens = new byte[299 + 60 + 17 + 28];                // codes: 1=00 2=01 18=10 19=11
+            foreach (int i in new[] { 65, 66, 256, 271, 299 + 10, 299 + 11, 359 + 3, 359 + 7, 359 + 11, 359 + 16 })
+                lens[i] = (byte)(i == 309 || i == 310 ? 1 : 2);
+            for (int i = 0; i < lens.Length;)
+            {
+                if (lens[i] != 0) { Put(lens[i] - 1, 2); i++; continue; }
+                int run = 0;
+                while (i + run < lens.Length && lens[i + run] == 0 && run < 138) run++;
+                if (run >= 11) { Put(3, 2); Put(run - 11, 7); } else { Put(2, 2); Put(run - 3, 3); }
+                i += run;
+            }
+            var want = new System.Collections.Generic.List<byte>();
+            var rnd = new Random(3);
+            for (int i = 0; i < 64; i++) { int b = rnd.Next(2); Put(b, 2); want.Add((byte)('A' + b)); }
+            foreach (var (low, dist) in new[] { (1, 40), (3, 40) }.Concat(Enumerable.Repeat((-1, 40), 15)).Append((0, 36)))
+            {
+                Put(3, 2); Put(0, 1);                               // symbol 271 (length 3), slot 10
+                if (low >= 0) Put(low, 2);                          // low 7, 16, (repeats), 3
+                for (int k = 0; k < 3; k++) want.Add(want[want.Count - dist]);
+            }
+            Put(2, 2); Put(0, 2);                                   // end of block and of file
+            var packed = new byte[(bits.Count + 7) / 8];
+            for (int i = 0; i < bits.Count; i++) if (bits[i]) packed[i / 8] |= (byte)(0x80 >> i % 8);
+
+            var data = want.ToArray();
+            var m = new MemoryStream();
+            m.Write(new byte[] { 0x52, 0x61, 0x72, 0x21, 0x1A, 0x07, 0x00 }, 0, 7);
+            void Block(int type, int flags, byte[] body)
+            {
+                var h = new byte[7 + body.Length];
+                h[2] = (byte)type; h[3] = (byte)flags; h[4] = (byte)(flags >> 8); h[5] = (byte)h.Length;
+                body.CopyTo(h, 7);
+                BitConverter.GetBytes((ushort)Crc32.Update(0, h, 2, h.Length - 2)).CopyTo(h, 0);
+                m.Write(h, 0, h.Length);
+            }
+            Block(0x73, 0, new byte[6]);
+            var file = new MemoryStream();
+            var w = new BinaryWriter(file);
+            w.Write(packed.Length); w.Write(data.Length); w.Write((byte)2); w.Write(AeWriter.Crc(data)); w.Write(AeWriter.Dos(DateTime.Now));
+            w.Write((byte)29); w.Write((byte)0x33); w.Write((ushort)5); w.Write(0x20); w.Write(Encoding.ASCII.GetBytes("l.txt"));
+            Block(0x74, 0x8000, file.ToArray());
+            m.Write(packed, 0, packed.Length);
+            using (var t = new TempDir())
+            {
+                File.WriteAllBytes(t["low.rar"], m.ToArray());
+                var r = Run.Extract(t["low.rar"], new ExtractOptions { DestRoot = t["out"], OwnRar = true });
+                Assert.Empty(r.Failed);
+                Assert.Equal(data, File.ReadAllBytes(t["out/l.txt"]));
             }
         }
 
