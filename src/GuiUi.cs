@@ -123,6 +123,7 @@ namespace GaltaLia
 
             var flow = new FlowLayoutPanel { Location = new System.Drawing.Point(14, 136), Size = new System.Drawing.Size(480, 44), FlowDirection = FlowDirection.LeftToRight };
             flow.Controls.AddRange(new Control[] { over, skip, rename, quit });
+            AcceptButton = skip;
             CancelButton = quit;
             Controls.AddRange(new Control[] { lbl, _all, flow });
         }

@@ -103,9 +103,14 @@ namespace GaltaLia
         {
             _in = input;
             _range = 0xFFFFFFFFu;
-            if (InByte() != 0) throw new InvalidDataException("PPMd 자료가 손상됐습니다.");
-            for (int i = 0; i < 4; i++) _code = (_code << 8) | InByte();
-            if (_code == 0xFFFFFFFFu) throw new InvalidDataException("PPMd 자료가 손상됐습니다.");
+            // No caller gets the instance when this throws, so the pinned model is freed here.
+            try
+            {
+                if (InByte() != 0) throw new InvalidDataException("PPMd 자료가 손상됐습니다.");
+                for (int i = 0; i < 4; i++) _code = (_code << 8) | InByte();
+                if (_code == 0xFFFFFFFFu) throw new InvalidDataException("PPMd 자료가 손상됐습니다.");
+            }
+            catch { Dispose(); throw; }
         }
 
         public void Dispose()

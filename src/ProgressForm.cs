@@ -52,7 +52,8 @@ namespace GaltaLia
 
             _timer = new System.Windows.Forms.Timer { Interval = 120 };
             _timer.Tick += (s, e) => Tick();
-            Shown += (s, e) => Next();
+            // Only a queue with archives starts on showing; the empty one of PreviewSample stays up.
+            Shown += (s, e) => { if (_queue.Count > 0) Next(); };
             // While an archive is running, closing only requests cancellation; the window closes
             // once the queue drains and Done calls Close.
             FormClosing += (s, e) => { if (_cts != null) { StopAll(); e.Cancel = true; } };
@@ -61,8 +62,8 @@ namespace GaltaLia
         // 창만 띄워 보기. 파일을 건드리지 않는다.
         public static ProgressForm PreviewSample()
         {
-            // Sets the private labels through object initializers and never calls Next, so no
-            // extraction runs unless the form is shown.
+            // Sets the private labels through object initializers. Its queue is empty, so showing
+            // it never calls Next and no extraction runs.
             var f = new ProgressForm(new string[0], ExtractMode.Smart, null) { _title = { Text = "가족 사진 2024.zip" }, _current = { Text = "가족 사진\\여름 여행\\DSC_0412.jpg" }, _bar = { Value = 420 }, _stats = { Text = "42% · 파일 1,284개 · 186.4 MB/s · 남은 시간 약 9초" } };
             return f;
         }
@@ -95,8 +96,9 @@ namespace GaltaLia
             _timer.Start();
             var token = _cts.Token;
             // LongRunning gives the worker its own thread because it blocks on dialogs; the
-            // continuation posts Finished back to the UI thread.
-            Task.Factory.StartNew(() => Extractor.Run(arc, o, ui, _prog, token), token, TaskCreationOptions.LongRunning, TaskScheduler.Default)
+            // continuation posts Finished back to the UI thread. The token is not handed to
+            // StartNew, so a cancelled run ends Faulted and Finished words the staging message.
+            Task.Factory.StartNew(() => Extractor.Run(arc, o, ui, _prog, token), CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default)
                 .ContinueWith(t => BeginInvoke((Action)(() => Finished(arc, t))));
         }
 
@@ -125,7 +127,7 @@ namespace GaltaLia
                 double left = secs * (total - done) / done;
                 eta = " · 남은 시간 약 " + (left < 60 ? Math.Ceiling(left) + "초" : Math.Ceiling(left / 60) + "분");
             }
-            _stats.Text = (total > 0 ? (done * 100 / total) + "% · " : "") + "파일 " + _prog.Files + "개 · " + speed + eta;
+            _stats.Text = (total > 0 ? Math.Min(100, done * 100 / total) + "% · " : "") + "파일 " + _prog.Files + "개 · " + speed + eta;
         }
 
         private void Finished(string arc, Task<ExtractResult> t)

@@ -101,6 +101,18 @@ namespace GaltaLia.Tests
         }
 
         [Fact]
+        public void ProgressPreviewStaysOnScreenWhenShown()
+        {
+            using (var f = ProgressForm.PreviewSample())
+            {
+                f.Show();
+                Application.DoEvents();
+                Assert.True(f.Visible);
+                Assert.Equal("가족 사진 2024.zip", Flatten(f).OfType<Label>().First().Text);
+            }
+        }
+
+        [Fact]
         public void MainWindowKeepsItsChoicesAndTogglesTheMenu()
         {
             var mode = Settings.DropMode;

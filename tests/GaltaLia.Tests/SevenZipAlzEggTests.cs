@@ -68,6 +68,23 @@ namespace GaltaLia.Tests
         }
 
         [Fact]
+        public void DamagedPpmdFailsItsEntryAndFreesTheModel()
+        {
+            using (var t = new TempDir())
+            {
+                // 7z shrinks the model to fit a small file: 4 MB of text keeps its 64 MB.
+                File.WriteAllText(t["a.txt"], string.Concat(Enumerable.Repeat("alpha beta gamma ", 250000)));
+                Run.Tool(t.Path, "7z", "a", "-m0=PPMd:mem=64m", "p.7z", "a.txt");
+                var b = File.ReadAllBytes(t["p.7z"]);
+                b[32] = 0xFF;                                       // the range coder's leading zero
+                File.WriteAllBytes(t["p.7z"], b);
+                long before = GC.GetTotalMemory(true);
+                Assert.StartsWith("a.txt", Assert.Single(Run.Extract(t["p.7z"], new ExtractOptions { DestRoot = t["out"] }).Failed));
+                Assert.True(GC.GetTotalMemory(true) - before < 32 << 20);
+            }
+        }
+
+        [Fact]
         public void AlzDeflatedAndZipCryptoEntriesExtract()
         {
             using (var t = new TempDir())
