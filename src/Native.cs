@@ -130,7 +130,7 @@ namespace GaltaLia
         public static bool IsNameSurrogate(string longPath)
         {
             IntPtr h = FindFirstFileW(longPath, out var d);
-            if (h == new IntPtr(-1)) return false;
+            if (h == Invalid) return false;
             FindClose(h);
             return (d.Attributes & (uint)FileAttributes.ReparsePoint) != 0 && (d.Reserved0 & 0x20000000) != 0;
         }

@@ -23,7 +23,7 @@ namespace GaltaLia
         /// <summary>
         /// A folder counts as encrypted when any of its coders carries this id.
         /// </summary>
-        public bool Encrypted => Coders.Any(c => c.Id == "06F10701");
+        public bool Encrypted => Coders.Any(c => c.Id == SevenZip.IdAes);
 
         /// <summary>
         /// The main coder is the first one no bond feeds into (no bond has it at b[1]); its output

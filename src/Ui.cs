@@ -52,7 +52,7 @@ namespace GaltaLia
             AllowDrop = true;
 
             var lbl = new Label { Text = "홍랑이 보따리", Font = Theme.Big, ForeColor = Theme.Accent, Location = new Point(20, 16), AutoSize = true };
-            var sub = new Label { Text = "광고 없는 압축 풀기 · 인터넷 연결 없음 · 0.1.8", ForeColor = Theme.Muted, Location = new Point(22, 46), AutoSize = true };
+            var sub = new Label { Text = "광고 없는 압축 풀기 · 인터넷 연결 없음 · " + AppInfo.Version, ForeColor = Theme.Muted, Location = new Point(22, 46), AutoSize = true };
 
             var drop = new Panel { Location = new Point(20, 76), Size = new Size(520, 130), BackColor = Color.White, BorderStyle = BorderStyle.FixedSingle, AllowDrop = true };
             var dropLbl = new Label

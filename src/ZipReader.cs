@@ -351,26 +351,17 @@ namespace GaltaLia
     /// <summary>Traditional ZIP encryption (ZipCrypto), decrypting as it reads.</summary>
     public sealed class ZipCryptoStream : ReadStream
     {
-        static readonly uint[] Table = Enumerable.Range(0, 256).Select(n =>
-        {
-            uint c = (uint)n;
-            for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
-            return c;
-        }).ToArray();
-
         readonly Stream _s;
         readonly uint[] _keys;
 
         /// <summary>keys: the state after the 12-byte header was decrypted with them.</summary>
         public ZipCryptoStream(Stream s, uint[] keys) { _s = s; _keys = keys; }
 
-        static uint Crc(uint crc, byte b) { return Table[(crc ^ b) & 0xFF] ^ (crc >> 8); }
-
         static void Update(uint[] k, byte b)
         {
-            k[0] = Crc(k[0], b);
+            k[0] = Crc32.UpdateByte(k[0], b);
             k[1] = (k[1] + (k[0] & 0xFF)) * 134775813 + 1;
-            k[2] = Crc(k[2], (byte)(k[1] >> 24));
+            k[2] = Crc32.UpdateByte(k[2], (byte)(k[1] >> 24));
         }
 
         public static uint[] InitKeys(byte[] password)
