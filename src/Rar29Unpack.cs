@@ -622,8 +622,8 @@ namespace GaltaLia
                                     // Its 20-bit field is rebased by the bundle index.
                                     if (ItGet(d, offset + 37, 4) == 5)
                                     {
-                                        uint rel = ItGet(d, offset + 13, BC);
-                                        ItSet(d, (rel - startPos) & 0xfffff, offset + 13, BC);
+                                        uint rel = ItGet(d, offset + 13, 20);
+                                        ItSet(d, (rel - startPos) & 0xfffff, offset + 13, 20);
                                     }
                                 }
                             }
