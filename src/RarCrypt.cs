@@ -444,12 +444,12 @@ namespace GaltaLia
             if (ver != 0) throw new UnsupportedArchiveException("모르는 RAR 암호 판(" + ver + ")입니다.");
             if (e + 33 > enc.Length) throw Bad();
             int lg2 = enc[e++];
-            byte[] saltBlob = new byte[16], checkBlob = new byte[16];
-            Buffer.BlockCopy(enc, e, saltBlob, 0, 16);
-            Buffer.BlockCopy(enc, e + 16, checkBlob, 0, 16);
+            byte[] salt = new byte[16], iv = new byte[16];
+            Buffer.BlockCopy(enc, e, salt, 0, 16);
+            Buffer.BlockCopy(enc, e + 16, iv, 0, 16);
             e += 32;
             if (password == null) throw new WrongPasswordException();
-            Keys5 keys = Derive5(password, saltBlob, lg2);
+            Keys5 keys = Derive5(password, salt, lg2);
             if ((ef & 1) != 0 && e + 12 <= enc.Length && !CheckMatches(enc, e, keys.Check))
             {
                 if (entry >= 0) lock (res) res.BadPassword.Add(name);
@@ -470,7 +470,7 @@ namespace GaltaLia
             else if (!storeOk && (h.Flags & (8 | 16)) == 0)
             {
                 long end = fs.Position;
-                long total = MeasureBlocks5(fs, (long)h.DataSize, keys.Key, checkBlob);
+                long total = MeasureBlocks5(fs, (long)h.DataSize, keys.Key, iv);
                 fs.Position = end;
                 if (total == -2) { if (entry >= 0) lock (res) res.BadPassword.Add(name); Skip(fs, (long)h.DataSize); return false; }
                 if (total > 0) origBytes = total;
@@ -481,7 +481,7 @@ namespace GaltaLia
             if (tweaked && crcPos >= 0)
             {
                 newFlags &= ~(ulong)4;
-                uint stored32 = System.BitConverter.ToUInt32(raw, crcPos);
+                uint stored32 = BitConverter.ToUInt32(raw, crcPos);
                 byte[] hk = keys.HashKey;
                 if (entry >= 0) lock (res) res.CrcChecks[entry] = macAccept = (crc) => Mac(hk, crc) == stored32;
             }
@@ -524,7 +524,7 @@ namespace GaltaLia
             var outBytes = outRaw.ToArray();
             outs.Write(BitConverter.GetBytes(Crc32.Update(0, outBytes, 0, outBytes.Length)), 0, 4);
             outs.Write(outBytes, 0, outBytes.Length);
-            DecryptCopy(fs, outs, (long)h.DataSize, origBytes, keys.Key, checkBlob, 32);
+            DecryptCopy(fs, outs, (long)h.DataSize, origBytes, keys.Key, iv, 32);
             return true;
         }
 
@@ -540,32 +540,32 @@ namespace GaltaLia
             {
                 byte[] cipher = new byte[65536], plain = new byte[65536];
                 byte[] head = new byte[6];
-                int headLen = 0, blockKb = 2;
-                long done = 0, firstBlockAt = 0;
-                bool saidNo = true;
+                int headLen = 0, headSize = 2;
+                long done = 0, blockAt = 0;
+                bool firstHead = true;
                 while (done < n)
                 {
                     int need = (int)Math.Min(cipher.Length, n - done);
                     if (ReadN(fs, cipher, need) < need) return -1;
                     int got = dec.TransformBlock(cipher, 0, need, plain, 0);
-                    long from = Math.Max(0, firstBlockAt - done);
+                    long from = Math.Max(0, blockAt - done);
                     while (from < got)
                     {
                         head[headLen++] = plain[from++];
-                        if (headLen == 1) blockKb = 2 + ((head[0] >> 3) & 0x3) + 1;
-                        if (headLen >= blockKb)
+                        if (headLen == 1) headSize = 2 + ((head[0] >> 3) & 0x3) + 1;
+                        if (headLen >= headSize)
                         {
-                            int lenBytes = blockKb - 2;
+                            int lenBytes = headSize - 2;
                             long dataLen = 0;
                             byte sum = (byte)(0x5A ^ head[0]);
                             for (int k = 0; k < lenBytes; k++) { dataLen |= (long)head[2 + k] << (8 * k); sum ^= head[2 + k]; }
-                            if (sum != head[1]) return saidNo ? -2 : -1;
-                            saidNo = false;
-                            long next = firstBlockAt + blockKb + dataLen;
+                            if (sum != head[1]) return firstHead ? -2 : -1;
+                            firstHead = false;
+                            long next = blockAt + headSize + dataLen;
                             if ((head[0] & 0x40) != 0) return next <= n ? next : -1;
-                            firstBlockAt = next;
+                            blockAt = next;
                             headLen = 0;
-                            from = Math.Max(from, firstBlockAt - done);
+                            from = Math.Max(from, blockAt - done);
                         }
                     }
                     done += got;
@@ -616,7 +616,7 @@ namespace GaltaLia
         sealed class Keys4
         {
             public byte[] Key;     // AES-128
-            public byte[] Check;   // IV
+            public byte[] Iv;
         }
 
         static readonly Dictionary<string, Keys4> _k4 = new Dictionary<string, Keys4>();
@@ -639,20 +639,20 @@ namespace GaltaLia
             var sha = new Sha1Rar();
             var iv = new byte[16];
             var le3 = new byte[3];
-            for (int I = 0; I < rounds; I++)
+            for (int i = 0; i < rounds; i++)
             {
-                if ((I & 0x3FFF) == 0 && _ct.CanBeCanceled) _ct.ThrowIfCancellationRequested();
+                if ((i & 0x3FFF) == 0 && _ct.CanBeCanceled) _ct.ThrowIfCancellationRequested();
                 sha.Update(raw, 0, raw.Length, true);
-                le3[0] = (byte)(I & 0xFF);
-                le3[1] = (byte)((I >> 8) & 0xFF);
-                le3[2] = (byte)((I >> 16) & 0xFF);
+                le3[0] = (byte)(i & 0xFF);
+                le3[1] = (byte)((i >> 8) & 0xFF);
+                le3[2] = (byte)((i >> 16) & 0xFF);
                 sha.Update(le3, 0, 3, false);
-                if (I % (rounds / 16) == 0) iv[I / (rounds / 16)] = (byte)sha.Clone().Final()[4];
+                if (i % (rounds / 16) == 0) iv[i / (rounds / 16)] = (byte)sha.Clone().Final()[4];
             }
             var digest = sha.Final();
             var key = new byte[16];
-            for (int I = 0; I < 4; I++) for (int k = 0; k < 4; k++) key[I * 4 + k] = (byte)(digest[I] >> (k * 8));
-            var keys = new Keys4 { Key = key, Check = iv };
+            for (int i = 0; i < 4; i++) for (int k = 0; k < 4; k++) key[i * 4 + k] = (byte)(digest[i] >> (k * 8));
+            var keys = new Keys4 { Key = key, Iv = iv };
             lock (_k4) _k4[password + "\0" + Convert.ToBase64String(salt)] = keys;
             return keys;
         }
@@ -682,7 +682,7 @@ namespace GaltaLia
                     if (got < 8) throw Bad();
                     if (password == null) throw new WrongPasswordException();
                     Keys4 keys = Derive4(password, salt);
-                    using (var aes = Aes(keys.Key, keys.Check))
+                    using (var aes = Aes(keys.Key, keys.Iv))
                     using (var dec = aes.CreateDecryptor())
                     {
                         var first = new byte[16];
@@ -781,26 +781,26 @@ namespace GaltaLia
             int nameLen = BitConverter.ToUInt16(hdr, 26);
             if ((flags & 0x0400) == 0 || method < 29) throw new UnsupportedArchiveException("RAR 2.x 의 옛 암호는 아직 풀지 못합니다.");
             int high = (flags & 0x0100) != 0 ? 8 : 0;
-            int salt = 32 + high + nameLen;
-            if (salt + 8 > hdr.Length) throw Bad();
-            var s = new byte[8];
-            Buffer.BlockCopy(hdr, salt, s, 0, 8);
+            int saltAt = 32 + high + nameLen;
+            if (saltAt + 8 > hdr.Length) throw Bad();
+            var salt = new byte[8];
+            Buffer.BlockCopy(hdr, saltAt, salt, 0, 8);
             if (password == null) throw new WrongPasswordException();
-            Keys4 keys = Derive4(password, s);
+            Keys4 keys = Derive4(password, salt);
             if (data % 16 != 0) throw new InvalidDataException("RAR 암호 자료의 길이가 맞지 않습니다(손상).");
             ulong origSize = BitConverter.ToUInt32(hdr, 11) | ((high > 0 ? (ulong)BitConverter.ToUInt32(hdr, 36) << 32 : 0));
             long origBytes = version == 48 && (long)origSize <= data && (flags & (1 | 2)) == 0
                 ? (long)origSize : data;
             var newHdr = new byte[hdr.Length - 8];
-            Buffer.BlockCopy(hdr, 0, newHdr, 0, salt);
-            Buffer.BlockCopy(hdr, salt + 8, newHdr, salt, hdr.Length - salt - 8);
+            Buffer.BlockCopy(hdr, 0, newHdr, 0, saltAt);
+            Buffer.BlockCopy(hdr, saltAt + 8, newHdr, saltAt, hdr.Length - saltAt - 8);
             BitConverter.GetBytes((ushort)(flags & ~(0x0004 | 0x0400))).CopyTo(newHdr, 3);
             BitConverter.GetBytes((ushort)newHdr.Length).CopyTo(newHdr, 5);
             BitConverter.GetBytes((uint)(origBytes & 0xFFFFFFFFL)).CopyTo(newHdr, 7);
             if (high > 0) BitConverter.GetBytes((uint)(origBytes >> 32)).CopyTo(newHdr, 32);
             BitConverter.GetBytes(Crc16(newHdr, 2, newHdr.Length - 2)).CopyTo(newHdr, 0);
             outs.Write(newHdr, 0, newHdr.Length);
-            DecryptCopy(fs, outs, data, origBytes, keys.Key, keys.Check, 16);
+            DecryptCopy(fs, outs, data, origBytes, keys.Key, keys.Iv, 16);
         }
 
         // ======================================================================

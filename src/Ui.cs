@@ -124,17 +124,17 @@ namespace GaltaLia
 
             // Only file drops show the copy cursor; text or other data is refused.
             DragEventHandler enter = (s, e) => e.Effect = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
-            DragEventHandler over = (s, e) =>
+            DragEventHandler dropped = (s, e) =>
             {
                 string[] files = e.Data.GetData(DataFormats.FileDrop) as string[];
                 // Folders and vanished paths are filtered out, so a drop of only folders starts
                 // nothing.
                 if (files != null) Start(files.Where(File.Exists).ToArray());
             };
-            DragEnter += enter; DragDrop += over;
+            DragEnter += enter; DragDrop += dropped;
             // Wired on both the form and the panel, since a drop on the panel does not reach the
             // form's own drop handler.
-            drop.DragEnter += enter; drop.DragDrop += over;
+            drop.DragEnter += enter; drop.DragDrop += dropped;
             ShowReg();
         }
 
