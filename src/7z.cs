@@ -252,7 +252,7 @@ namespace GaltaLia
 				foreach (var f in a.Folders)
 				{
 					if (f.NumStreams == 1 && f.Crc.HasValue) crcs.Add(f.Crc);
-					else for (int i = 0; i < f.NumStreams; i++) crcs.Add(digests == null ? (uint?)null : digests[di++]);
+					else for (int i = 0; i < f.NumStreams; i++) crcs.Add(digests == null ? null : digests[di++]);
 				}
 				t = b.Byte();
 			}
@@ -448,7 +448,7 @@ namespace GaltaLia
 				}
 				// Times outside what DateTime can represent are ignored, which leaves MTimeUtc
 				// unset instead of throwing.
-				if (mtimes != null && mtimes[i].HasValue) { long t = mtimes[i].Value; if (t > 0 && t < (long)DateTime.MaxValue.ToFileTimeUtc()) e.MTimeUtc = DateTime.FromFileTimeUtc(t); }
+				if (mtimes != null && mtimes[i].HasValue) { long t = mtimes[i].Value; if (t > 0 && t < DateTime.MaxValue.ToFileTimeUtc()) e.MTimeUtc = DateTime.FromFileTimeUtc(t); }
 				a.Entries.Add(e);
 			}
 			if (si != a.StreamSizes.Count) throw Bad();
@@ -534,22 +534,18 @@ namespace GaltaLia
 				case IdArmt: return new SzFilterStream(ins[0], new SzArmt());
 				case IdDelta:
 				{
-					Stream ds = ins[0];
 					// A Delta property byte holds distance minus one; with no property the
 					// distance is 1.
 					int dist = c.Props.Length == 0 ? 1 : c.Props[0] + 1;
-					return new SzFilterStream(ds, new SzDelta(dist));
+					return new SzFilterStream(ins[0], new SzDelta(dist));
 				}
 				case IdBcj2: // 갈래 넷
 				{
 					if (ins.Length != 4) throw Bad(); // 7z 글은 늘 갈래 넷
 					return new SzBcj2Stream(ins[0], ins[1], ins[2], ins[3], outSize);
 				}
-				default:
-				{
-					if (c.Id == IdPpmd) return new SzPpmdStream(ins[0], c.Props, outSize); // PPMd
-					throw new UnsupportedArchiveException("모르는 7z 압축 방식(" + c.Id + ")입니다.");
-				}
+				case IdPpmd: return new SzPpmdStream(ins[0], c.Props, outSize); // PPMd
+				default: throw new UnsupportedArchiveException("모르는 7z 압축 방식(" + c.Id + ")입니다.");
 			}
 		}
 

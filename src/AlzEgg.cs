@@ -401,8 +401,7 @@ namespace GaltaLia
         {
             // An entry with no blocks (a folder, or a file in a solid archive) reads as empty.
             if (e.Blocks.Count == 0) return new MemoryStream(new byte[0]);
-            Func<AeBlock, Stream> open = b => Decrypt(fs, a, e, b, password);
-            return new BlockChain(e.Blocks, open);
+            return new BlockChain(e.Blocks, b => Decrypt(fs, a, e, b, password));
         }
 
         /// <summary>EGG Solid: 블록들을 차례로 이은 한 흐름.</summary>
@@ -456,12 +455,12 @@ namespace GaltaLia
                     var kdf = new System.Security.Cryptography.Rfc2898DeriveBytes(pb, salt, 1000);
                     // The derived bytes are the encryption key, then the MAC key, then 2 verifier
                     // bytes compared against the header.
-                    byte[] verifier = kdf.GetBytes(2 * keyLen + 2);
-                    if (verifier[2 * keyLen] != hdr[saltLen] || verifier[2 * keyLen + 1] != hdr[saltLen + 1]) continue;
+                    byte[] derived = kdf.GetBytes(2 * keyLen + 2);
+                    if (derived[2 * keyLen] != hdr[saltLen] || derived[2 * keyLen + 1] != hdr[saltLen + 1]) continue;
                     var encKey = new byte[keyLen];
                     var macKey = new byte[keyLen];
-                    Buffer.BlockCopy(verifier, 0, encKey, 0, keyLen);
-                    Buffer.BlockCopy(verifier, keyLen, macKey, 0, keyLen);
+                    Buffer.BlockCopy(derived, 0, encKey, 0, keyLen);
+                    Buffer.BlockCopy(derived, keyLen, macKey, 0, keyLen);
                     var mac = new byte[10];
                     Buffer.BlockCopy(hdr, saltLen + 2, mac, 0, 10);
                     return new WinZipAesStream(sub, new SubStream(new MemoryStream(mac), 0, 10), encKey, macKey);
@@ -488,10 +487,10 @@ namespace GaltaLia
                     int nprop = hdr[2] | (hdr[3] << 8);
                     if (nprop != 5) throw new InvalidDataException("LZMA 속성 길이가 잘못됐습니다.");
                     var props = new byte[5]; ReadFull(packed, props);
-                    var chain = new byte[13];
-                    Buffer.BlockCopy(props, 0, chain, 0, 5);
-                    Buffer.BlockCopy(BitConverter.GetBytes(b.UnpackSize), 0, chain, 5, 8);
-                    return new LibFilterStream(packed, chain, null);
+                    var prefix = new byte[13];
+                    Buffer.BlockCopy(props, 0, prefix, 0, 5);
+                    Buffer.BlockCopy(BitConverter.GetBytes(b.UnpackSize), 0, prefix, 5, 8);
+                    return new LibFilterStream(packed, prefix, null);
                 }
                 case 3: throw new UnsupportedArchiveException("AZO 압축 방식은 아직 풀 수 없습니다(공개된 명세가 없음).");
             }

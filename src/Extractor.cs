@@ -94,7 +94,7 @@ namespace GaltaLia
             {
                 // This probe stream is opened only to choose the 7z engine and is closed right
                 // away.
-                Stream probe = volumes != null ? (Stream)new VolumeStream(volumes) : new FileStream(archive, FileMode.Open, FileAccess.Read, FileShare.Read, 4096);
+                Stream probe = volumes != null ? new VolumeStream(volumes) : new FileStream(archive, FileMode.Open, FileAccess.Read, FileShare.Read, 4096);
                 using (probe) { isSevenZ = SevenZip.NeedsOwnEngine(probe) || (o.Own7z && SevenZip.IsSevenZ(probe)); }
             }
             string first = volumes != null ? volumes[0].Path : archive;
@@ -208,9 +208,9 @@ namespace GaltaLia
                             }
                             Directory.CreateDirectory(PathGuard.Long(staging)).Attributes |= FileAttributes.Hidden;
                             r.Failed.Clear();
-                            // This keeps only warnings that start with the prefix used at line
-                            // 153. Changing one of the two texts without the other drops that
-                            // warning.
+                            // This keeps only warnings that start with the prefix of the warning
+                            // added just above. Changing one of the two texts without the other
+                            // drops that warning.
                             r.Warnings.RemoveAll(w => !w.StartsWith("tar 가 만든 작업 폴더"));
                             r.Files = r.Dirs = r.Skipped = 0;
                             prog.Done = 0; prog.Files = 0;
@@ -417,7 +417,7 @@ namespace GaltaLia
                 // CRC is checked only where the entry asks for it. The modification time falls
                 // back to the DOS field when no extended time is stored.
                 using (var src = ZipReader.OpenEntry(fs, zip, en, j.Password))
-                    WriteOut(j, src, target, en.Size, en.CheckCrc ? en.Crc : (uint?)null, en.HasMTime ? en.MTimeUtc : DosToUtc(en.DosDateTime));
+                    WriteOut(j, src, target, en.Size, en.CheckCrc ? en.Crc : null, en.HasMTime ? en.MTimeUtc : DosToUtc(en.DosDateTime));
             }
             catch (OperationCanceledException) { throw; }
             catch (WrongPasswordException) { Fail(j, en.Name, "암호가 맞지 않습니다"); }
@@ -517,7 +517,7 @@ namespace GaltaLia
             // The temp file is in the same folder as the target, so the later Replace or Move
             // stays on one volume.
             string tmp = replace ? Path.Combine(Path.GetDirectoryName(full), ".~btr-" + Guid.NewGuid().ToString("N")) : full;
-            bool wrote2 = false, moved = false;
+            bool created = false, moved = false;
             try
             {
                 // CreateNew throws if the name appeared since planning, instead of overwriting it.
@@ -526,7 +526,7 @@ namespace GaltaLia
                 {
                 // Set only after the open succeeded, so the cleanup in finally deletes only a file
                 // this call created, never one that was already there.
-                wrote2 = true;
+                created = true;
                 int n;
                 while ((n = src.Read(buf, 0, buf.Length)) > 0)
                 {
@@ -552,7 +552,7 @@ namespace GaltaLia
             {
                 // On any failure before the file is in place, the partial or temp file is removed.
                 // A file that cannot be deleted is left as it is.
-                if (!moved && wrote2) { try { File.Delete(PathGuard.Long(tmp)); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
+                if (!moved && created) { try { File.Delete(PathGuard.Long(tmp)); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
             }
             // The progress file count goes up on every write. Result.Files counts each exact path
             // once.
@@ -1105,12 +1105,12 @@ namespace GaltaLia
             public readonly BlockingPipe Pipe = new(4 * 1024 * 1024);
             public readonly RarPlain Info = new();
             public Exception Error;
-            readonly System.Threading.Thread _t;
+            readonly Thread _t;
             public RarProducer(string path, string password, CancellationToken ct)
             {
                 // A background thread, so a producer still running does not keep the process
                 // alive.
-                _t = new System.Threading.Thread(() =>
+                _t = new Thread(() =>
                 {
                     Exception err = null;
                     try { RarCrypt.Transcode(path, password, Pipe, Info, ct); }
@@ -1141,7 +1141,7 @@ namespace GaltaLia
             public override int Read(byte[] buffer, int offset, int count)
             {
                 if (_left <= 0) return 0;
-                var n = _s.Read(buffer, offset, (int)Math.Min((long)count, _left));
+                var n = _s.Read(buffer, offset, (int)Math.Min(count, _left));
                 // A stream that ends early counts as damage, not as a short file.
                 if (n <= 0) throw new InvalidDataException("솔리드 압축 내용이 중간에 끝났습니다(손상).");
                 _left -= n;
@@ -2169,7 +2169,7 @@ namespace GaltaLia
             var buf = new byte[256 * 1024];
             try
             {
-                Stream raw = volumes == null ? (Stream)new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536) : new VolumeStream(volumes);
+                Stream raw = volumes == null ? new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 65536) : new VolumeStream(volumes);
                 using (raw)
                 using (var gz = new GZipStream(raw, CompressionMode.Decompress))
                 {

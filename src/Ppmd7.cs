@@ -56,7 +56,7 @@ namespace GaltaLia
         readonly byte[] _ib = new byte[1 << 16];
         int _ip, _il;
         uint _range, _code;
-        const uint RarTop = 1u << 24, RarBot = 1u << 15;
+        const uint TopValue = 1u << 24, BotValue = 1u << 15;
 
         // RAR 방식 범위 복호기
         Func<int> _rarIn;
@@ -451,12 +451,9 @@ namespace GaltaLia
                 Succ(_found, _minCtx);
                 return;
             }
-            {
-                byte* s2 = P;
-                s2[_text++] = (byte)sym;
-                maxCtx = _text;
-                if (_text >= _unitsStart) { RestartModel(); return; }
-            }
+            P[_text++] = (byte)sym;
+            maxCtx = _text;
+            if (_text >= _unitsStart) { RestartModel(); return; }
             if (successor != 0)
             {
                 if (successor <= maxCtx && (successor = CreateSuccessors(false)) == 0) { RestartModel(); return; }
@@ -468,7 +465,7 @@ namespace GaltaLia
                 successor = _minCtx;
             }
             int ns = NumStats(_minCtx);
-            int cf = (int)(SummFreq(_minCtx) - ns - (Freq(_found) - 1));
+            int cf = SummFreq(_minCtx) - ns - (Freq(_found) - 1);
 
             for (int c = _maxCtx; c != _minCtx; c = Suffix(c))
             {
@@ -504,16 +501,15 @@ namespace GaltaLia
                     SummFreq(c, Freq(s1) + (int)_initEsc + (ns > 3 ? 1 : 0));
                 }
                 sf = (uint)(2 * Freq(_found) * (SummFreq(c) + 6));
-                uint qqq = (uint)cf + (uint)SummFreq(c);
-                uint qq = sf;
-                if (qq < 6 * qqq)
+                uint sum = (uint)cf + (uint)SummFreq(c);
+                if (sf < 6 * sum)
                 {
-                    sf = (uint)(1 + (qq > qqq ? 1 : 0) + (qq >= 4 * qqq ? 1 : 0));
+                    sf = (uint)(1 + (sf > sum ? 1 : 0) + (sf >= 4 * sum ? 1 : 0));
                     SummFreq(c, SummFreq(c) + 3);
                 }
                 else
                 {
-                    sf = (uint)(4 + (qq >= 9 * qqq ? 1 : 0) + (qq >= 12 * qqq ? 1 : 0) + (qq >= 15 * qqq ? 1 : 0));
+                    sf = (uint)(4 + (sf >= 9 * sum ? 1 : 0) + (sf >= 12 * sum ? 1 : 0) + (sf >= 15 * sum ? 1 : 0));
                     SummFreq(c, SummFreq(c) + (int)sf);
                 }
                 s = Stats(c) + mc * 6;
@@ -669,11 +665,11 @@ namespace GaltaLia
         uint GetThreshold(uint total) => _code / (_range /= total);
         void Normalize()
         {
-            if (_range < RarTop)
+            if (_range < TopValue)
             {
                 _code = (_code << 8) | InByte();
                 _range <<= 8;
-                if (_range < RarTop)
+                if (_range < TopValue)
                 {
                     _code = (_code << 8) | InByte();
                     _range <<= 8;
@@ -688,7 +684,7 @@ namespace GaltaLia
         }
         uint DecodeBit(uint size0, uint total)
         {
-            uint newBound = (uint)(_range / total) * size0;
+            uint newBound = _range / total * size0;
             uint bit;
             if (_code < newBound) { bit = 0; _range = newBound; }
             else { bit = 1; _code -= newBound; _range -= newBound; }
@@ -711,10 +707,10 @@ namespace GaltaLia
         {
             while (true)
             {
-                if ((_low ^ (_low + _range)) >= RarTop)
+                if ((_low ^ (_low + _range)) >= TopValue)
                 {
-                    if (_range >= RarBot) return;
-                    _range = (0u - _low) & (RarBot - 1);
+                    if (_range >= BotValue) return;
+                    _range = (0u - _low) & (BotValue - 1);
                 }
                 _code = (_code << 8) | RarByte();
                 _range <<= 8;

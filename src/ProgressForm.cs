@@ -64,8 +64,7 @@ namespace GaltaLia
         {
             // Sets the private labels through object initializers. Its queue is empty, so showing
             // it never calls Next and no extraction runs.
-            var f = new ProgressForm(new string[0], ExtractMode.Smart, null) { _title = { Text = "가족 사진 2024.zip" }, _current = { Text = "가족 사진\\여름 여행\\DSC_0412.jpg" }, _bar = { Value = 420 }, _stats = { Text = "42% · 파일 1,284개 · 186.4 MB/s · 남은 시간 약 9초" } };
-            return f;
+            return new ProgressForm(new string[0], ExtractMode.Smart, null) { _title = { Text = "가족 사진 2024.zip" }, _current = { Text = "가족 사진\\여름 여행\\DSC_0412.jpg" }, _bar = { Value = 420 }, _stats = { Text = "42% · 파일 1,284개 · 186.4 MB/s · 남은 시간 약 9초" } };
         }
 
         private void StopAll()
