@@ -280,7 +280,7 @@ namespace GaltaLia
             var dirsNeeded = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Reports whether a candidate name is already on disk. In a fresh staging folder or a
             // test run nothing is there, so it is always false.
-            Func<string, bool> old = alt =>
+            Func<string, bool> onDisk = alt =>
             {
                 if (j.Fresh || j.Options.TestOnly) return false;
                 string f = PathGuard.Combine(j.OutDir, alt);
@@ -307,13 +307,13 @@ namespace GaltaLia
                     if (plan[rel].Name == e.Name) r.Warnings.Add("같은 이름이 두 번 있어 뒤의 것을 씀: " + e.Name);
                     else
                     {
-                        var tb = Path.Combine(Path.GetDirectoryName(rel) ?? "", Path.GetFileNameWithoutExtension(rel)); var te = Path.GetExtension(rel);
+                        var stem = Path.Combine(Path.GetDirectoryName(rel) ?? "", Path.GetFileNameWithoutExtension(rel)); var ext = Path.GetExtension(rel);
                         var alt = rel;
                         // On the first pass alt is still rel, which is already taken, so the loop
                         // always moves to " (2)". Files on disk are checked only from " (2)" on,
                         // because rel itself is handled later by ResolveConflicts. Example:
                         // "Read.me" then "READ.ME" gives "READ (2).ME".
-                        for (int i = 2; plan.ContainsKey(alt) || dirsNeeded.Contains(alt) || (i > 2 && old(alt)); i++) alt = tb + " (" + i + ")" + te;
+                        for (int i = 2; plan.ContainsKey(alt) || dirsNeeded.Contains(alt) || (i > 2 && onDisk(alt)); i++) alt = stem + " (" + i + ")" + ext;
                         r.Warnings.Add("Windows 에서 같은 이름이 되는 항목이 있어 따로 풀었음: " + e.Name + " → " + Path.GetFileName(alt));
                         rel = alt;
                     }
@@ -330,9 +330,9 @@ namespace GaltaLia
             foreach (var k in plan.Keys.Where(upper.Contains).ToList())
             {
                 var e = plan[k]; plan.Remove(k);
-                var tb = Path.Combine(Path.GetDirectoryName(k) ?? "", Path.GetFileNameWithoutExtension(k)); var te = Path.GetExtension(k);
+                var stem = Path.Combine(Path.GetDirectoryName(k) ?? "", Path.GetFileNameWithoutExtension(k)); var ext = Path.GetExtension(k);
                 var alt = k;
-                for (int i = 2; plan.ContainsKey(alt) || upper.Contains(alt) || (i > 2 && old(alt)); i++) alt = tb + " (" + i + ")" + te;
+                for (int i = 2; plan.ContainsKey(alt) || upper.Contains(alt) || (i > 2 && onDisk(alt)); i++) alt = stem + " (" + i + ")" + ext;
                 r.Warnings.Add("같은 이름의 폴더가 있어 따로 풀었음: " + e.Name + " → " + Path.GetFileName(alt));
                 plan[alt] = e;
             }
