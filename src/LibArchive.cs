@@ -9,7 +9,7 @@ namespace GaltaLia
     /// <summary>Windows' own libarchive (archiveint.dll).</summary>
     public static class LibArchive
     {
-        const string Dll = "archiveint.dll";
+        internal const string Dll = "archiveint.dll";
         const CallingConvention Cc = CallingConvention.Cdecl;
 
         [DllImport(Dll, CallingConvention = Cc)] public static extern IntPtr archive_read_new();
@@ -228,7 +228,7 @@ namespace GaltaLia
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate long SkipCb(IntPtr a, IntPtr data, long request);
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)] delegate int CloseCb(IntPtr a, IntPtr data);
 
-        [DllImport("archiveint.dll", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport(LibArchive.Dll, CallingConvention = CallingConvention.Cdecl)]
         static extern int archive_read_open2(IntPtr a, IntPtr data, OpenCb open, ReadCb read, SkipCb skip, CloseCb close);
 
         readonly Stream _s;
