@@ -1426,10 +1426,10 @@ namespace GaltaLia
                     // 이미 내용이 있는 것은 건드리지 않는다.
                     if (new FileInfo(PathGuard.Long(target)).Length != 0) continue;
                     if (j.ThroughLink(target)) continue;
-                    using var src2 = new FileStream(PathGuard.Long(dstFull), FileMode.Open, FileAccess.Read, FileShare.Read, 1);
+                    using var content = new FileStream(PathGuard.Long(dstFull), FileMode.Open, FileAccess.Read, FileShare.Read, 1);
                     // The target was already written in this run, so WriteOut replaces it through
                     // a temp file. MinValue leaves its time unset.
-                    WriteOut(j, src2, target.Substring(j.OutDir.TrimEnd('\\').Length + 1), src2.Length, null, DateTime.MinValue);
+                    WriteOut(j, content, target.Substring(j.OutDir.TrimEnd('\\').Length + 1), content.Length, null, DateTime.MinValue);
                 }
             }
             catch (IOException e) { Fail(j, link, e.Message); }

@@ -125,18 +125,18 @@ namespace GaltaLia
                         if (args.Length < 2) return 2;
                         string arc = Abs(startDir, args[1]);
                         if (!File.Exists(arc)) return 2;
-                        ExtractMode? mode2;
+                        ExtractMode? choice;
                         string into;
                         using (var open = new OpenForm(arc))
                         {
                             open.ShowDialog();
-                            mode2 = open.Choice;
+                            choice = open.Choice;
                             into = open.PickedDir;
                         }
                         // A null choice means the window was closed without picking, so exit
                         // without unpacking.
-                        if (mode2 != null)
-                            Application.Run(new ProgressForm(new[] { arc }, mode2.Value, into));
+                        if (choice != null)
+                            Application.Run(new ProgressForm(new[] { arc }, choice.Value, into));
                         return 0;
                     case "--shots":
                         string dir = Abs(startDir, args[1]);

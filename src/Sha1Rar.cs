@@ -53,12 +53,12 @@ namespace GaltaLia
                     f = B ^ C ^ D;
                     k = 0xCA62C1D6;
                 }
-                uint t2 = (A << 5 | A >> 27) + f + E + k + w[i];
+                uint temp = (A << 5 | A >> 27) + f + E + k + w[i];
                 E = D;
                 D = C;
                 C = B << 30 | B >> 2;
                 B = A;
-                A = t2;
+                A = temp;
             }
             _h[0] += A;
             _h[1] += B;
