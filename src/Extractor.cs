@@ -425,7 +425,7 @@ namespace GaltaLia
         }
 
         /// <summary>DOS 날짜·시간(지역 시간) → UTC.</summary>
-        static DateTime DosToUtc(uint dt)
+        internal static DateTime DosToUtc(uint dt)
         {
             // The high 16 bits hold the date and the low 16 bits the time. Seconds are stored
             // halved, so a field value of 29 means 58 s.
@@ -445,7 +445,7 @@ namespace GaltaLia
         /// Strict decoders throw on invalid bytes instead of inserting replacement characters. The
         /// decoding code relies on that exception as its "not this charset" signal.
         /// </summary>
-        static readonly Encoding Utf8Strict = new UTF8Encoding(false, true);
+        internal static readonly Encoding Utf8Strict = new UTF8Encoding(false, true);
         static readonly Encoding Cp949Strict = Encoding.GetEncoding(949, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
 
         /// <summary>임시 파일로 기존 파일을 바꾼다.</summary>

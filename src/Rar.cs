@@ -225,7 +225,7 @@ namespace GaltaLia
                 IsDir = (flags & 0xE0) == 0xE0,
                 // Unix mode bits S_IFLNK, or the Windows reparse-point attribute.
                 IsLink = hostOs == 3 && (attr & 0xF000) == 0xA000 || hostOs == 2 && (attr & 0x400) != 0,
-                MTimeUtc = DosToUtc(BitConverter.ToUInt32(h, 20)),
+                MTimeUtc = Extractor.DosToUtc(BitConverter.ToUInt32(h, 20)),
             };
             return e;
         }
@@ -269,23 +269,11 @@ namespace GaltaLia
             return sb.ToString();
         }
 
-        static readonly Encoding Utf8Strict = new UTF8Encoding(false, true);
-
         /// <summary>A name without its Unicode form: UTF-8 when it reads as such (RAR for Unix), else CP949.</summary>
         static string Plain(byte[] h, int at, int len)
         {
-            try { return Utf8Strict.GetString(h, at, len); }
+            try { return Extractor.Utf8Strict.GetString(h, at, len); }
             catch (DecoderFallbackException) { return ZipReader.Cp949.GetString(h, at, len); }
-        }
-
-        static DateTime DosToUtc(uint dt)
-        {
-            int d = (int)(dt >> 16), t = (int)(dt & 0xFFFF);
-            try
-            {
-                return new DateTime((d >> 9 & 0x7F) + 1980, d >> 5 & 0xF, d & 0x1F, t >> 11, t >> 5 & 0x3F, (t & 0x1F) * 2, DateTimeKind.Local).ToUniversalTime();
-            }
-            catch (ArgumentOutOfRangeException) { return DateTime.MinValue; }
         }
 
         /// <summary>Moves to the rest of a split file in the next volume; false if the data ended.</summary>

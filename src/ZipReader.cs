@@ -50,7 +50,6 @@ namespace GaltaLia
     public static class ZipReader
     {
         public static readonly Encoding Cp949 = Encoding.GetEncoding(949);
-        static readonly Encoding Utf8Strict = new UTF8Encoding(false, true);
 
         static InvalidDataException Bad(string why) { return new InvalidDataException("ZIP " + why); }
 
@@ -162,7 +161,7 @@ namespace GaltaLia
                 }
                 else if (id == 0x7075 && size >= 5 && cd[d] == 1 && BitConverter.ToUInt32(cd, d + 1) == Crc32.Update(0, e.RawName, 0, e.RawName.Length))
                 {
-                    try { e.UnicodePath = Utf8Strict.GetString(cd, d + 5, size - 5); } catch (DecoderFallbackException) { }
+                    try { e.UnicodePath = Extractor.Utf8Strict.GetString(cd, d + 5, size - 5); } catch (DecoderFallbackException) { }
                 }
                 else if (id == 0x9901 && size >= 7)
                 {
@@ -191,7 +190,7 @@ namespace GaltaLia
             foreach (var e in info.Entries)
             {
                 if ((e.Flags & 0x800) != 0 || e.UnicodePath != null) continue;
-                try { Utf8Strict.GetString(e.RawName); } catch (DecoderFallbackException) { utf8 = false; break; }
+                try { Extractor.Utf8Strict.GetString(e.RawName); } catch (DecoderFallbackException) { utf8 = false; break; }
             }
             info.NameEncodingName = utf8 ? "UTF-8" : "CP949";
             foreach (var e in info.Entries)
